@@ -105,8 +105,9 @@ namespace IxleNex
             companyBox.SelectedIndexChanged += delegate { populate(); };
             // The site handler is attached only after the first populate, so filling the list does
             // not activate a site. It then acts only when the chosen id differs from the current
-            // context site, so picking the already active site does nothing.
-            populate(); siteBox.SelectedIndexChanged += delegate { if (JsonHelper.S(siteBox.SelectedItem, "id") != JsonHelper.S(Context(), "site_id")) ActivateCompany(JsonHelper.S(companyBox.SelectedItem, "id"), JsonHelper.S(siteBox.SelectedItem, "id")); };
+            // context site, so picking the already active site or the empty "Choose site" entry does
+            // nothing.
+            populate(); siteBox.SelectedIndexChanged += delegate { if (JsonHelper.S(siteBox.SelectedItem, "id") != "" && JsonHelper.S(siteBox.SelectedItem, "id") != JsonHelper.S(Context(), "site_id")) ActivateCompany(JsonHelper.S(companyBox.SelectedItem, "id"), JsonHelper.S(siteBox.SelectedItem, "id")); };
             // A site already chosen in the form is activated straight away, so the workspace opens
             // on it.
             if (Value("site_id") != "") ActivateCompany(WorkingCompany, Value("site_id"));
@@ -125,7 +126,7 @@ namespace IxleNex
             company.Controls.Add(Button("Edit selected site", delegate { var s = JsonHelper.Rows(JsonHelper.Get(State, "sites")).FirstOrDefault(x => JsonHelper.S(x, "id") == Value("site_id") && JsonHelper.S(x, "company_id") == WorkingCompany); if (s == null) throw new Exception("Choose a site first."); SiteDialog(WorkingCompany, s); }));
             Actions.Controls.Add(Button("New invoice", delegate { ActivateCompany(Value("company_id"), Value("site_id")); NewInvoice(); }));
             Actions.Controls.Add(Button("Customer CRM", delegate { ActivateCompany(Value("company_id"), Value("site_id")); CustomerCrm(); }));
-            Actions.Controls.Add(Button("Open site file", delegate { ActivateCompany(Value("company_id"), Value("site_id")); Navigate("Sites"); }));
+            Actions.Controls.Add(Button("Open site file", delegate { ActivateCompany(Value("company_id"), Value("site_id")); Navigate("Dashboard"); }));
             Actions.Controls.Add(Button("Start testing →", delegate { open("Testing"); }));
             Actions.Controls.Add(Button("Fire Safety →", delegate { open("Fire Safety"); }));
             Actions.Controls.Add(Button("Open register →", delegate { open("Asset Register"); }));
