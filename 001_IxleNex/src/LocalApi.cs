@@ -306,7 +306,7 @@ public sealed class LocalApi : IDisposable {
         if (enquiry && JsonHelper.S(p, "contactName").Trim() == "" && JsonHelper.S(r, "contactName") == "") throw new Exception("Enter the customer / business name.");
         if (!enquiry && Find(T("companies"), JsonHelper.Get(p, "company_id") ?? JsonHelper.Get(r, "company_id")) == null) throw new Exception("Select a company first.");
         if (r == null) { if (!NoId(JsonHelper.Get(p, "id"))) throw new Exception("That entry no longer exists."); r = JsonHelper.D("id", NextId("crm"), "done", false, "createdAt", DateTime.Now.ToString("s"), "invoice_id", ""); T("crm").Add(r); }
-        foreach (var kv in p) if (kv.Key != "id" && kv.Key != "action" && kv.Key != "client") r[kv.Key] = kv.Value;
+        foreach (var kv in p) if (kv.Key != "id" && kv.Key != "action" && kv.Key != "client" && !(JsonHelper.S(r, "converted") != "" && (kv.Key == "company_id" || kv.Key == "site_id"))) r[kv.Key] = kv.Value;
         r["done"] = Truthy(JsonHelper.Get(r, "done")); r["enquiry"] = enquiry;
         if (enquiry && JsonHelper.S(r, "converted") == "") { r["company_id"] = ""; r["site_id"] = ""; }
         return r["id"];

@@ -139,12 +139,12 @@ namespace IxleNex {
                 // or malformed date. Because && short-circuits, only approved rows for this
                 // company and site get parsed.
                 foreach (var r in JsonHelper.Rows(JsonHelper.Get(State,"jobs"))) verified = verified || InFile(r) && JsonHelper.S(r,"status")=="approved" && JsonHelper.S(r,"company_id")==JsonHelper.S(j,"company_id") && JsonHelper.S(r,"site_id")==JsonHelper.S(j,"site_id")
-                    && DateTime.Parse(JsonHelper.S(r,"date"))>=DateTime.Parse(JsonHelper.S(JsonHelper.Get(JsonHelper.Get(r,"details"),"details"),"from")) && DateTime.Parse(JsonHelper.S(r,"date"))<=DateTime.Parse(JsonHelper.S(JsonHelper.Get(JsonHelper.Get(r,"details"),"details"),"to"));
+                    && DateTime.Parse(JsonHelper.S(r,"date"))>=DateTime.Parse(JsonHelper.S(JsonHelper.Get(r,"details"),"from")) && DateTime.Parse(JsonHelper.S(r,"date"))<=DateTime.Parse(JsonHelper.S(JsonHelper.Get(r,"details"),"to"));
                 if (!verified) throw new Exception("Approve this job completion before invoicing.");
                 // Prefills the invoice page with this job's company, site and service period.
-                invoiceTarget=new Dictionary<string,string>{{"company_id",JsonHelper.S(j,"company_id")},{"site_id",JsonHelper.S(j,"site_id")},{"document_kind","service report"},{"date_from",JsonHelper.S(JsonHelper.Get(JsonHelper.Get(j,"details"),"details"),"from")},{"date_to",JsonHelper.S(JsonHelper.Get(JsonHelper.Get(j,"details"),"details"),"to")}}; Navigate("Invoice & Estimate");
+                invoiceTarget=new Dictionary<string,string>{{"company_id",JsonHelper.S(j,"company_id")},{"site_id",JsonHelper.S(j,"site_id")},{"document_kind","service report"},{"date_from",JsonHelper.S(JsonHelper.Get(j,"details"),"from")},{"date_to",JsonHelper.S(JsonHelper.Get(j,"details"),"to")}}; Navigate("Invoices");
             }));
-            Actions.Controls.Add(Button("Job invoices", () => { invoiceTarget=new Dictionary<string,string>{{"keyword","Service report"}}; Navigate("Invoice & Estimate"); }));
+            Actions.Controls.Add(Button("Job invoices", () => { invoiceTarget=new Dictionary<string,string>{{"keyword","Service report"}}; Navigate("Invoices"); }));
             Actions.Controls.Add(Button("JSA PDF", () => { var j=current(); if (j!=null) SavePdf("/api/pdf","&kind=jsa&id="+JsonHelper.S(j,"id"),"jsa"); }));
             Actions.Controls.Add(Button("Certificate PDF", () => { var j=current(); if (j!=null) SavePdf("/api/pdf","&kind=certificate&id="+JsonHelper.S(j,"id"),"certificate"); }));
             Actions.Controls.Add(Button("Prepare email package", () => { var j=current(); if (j!=null) JobEmail(j); }));
@@ -219,10 +219,10 @@ namespace IxleNex {
                 // value.
                 foreach (var s in JsonHelper.Rows(JsonHelper.Get(State,"sites"))) if (JsonHelper.S(s,"id")==Value("site_id")) { companyId=JsonHelper.S(s,"company_id"); siteId=JsonHelper.S(s,"id"); }
                 var hazards = ActiveGrid.Rows.Cast<DataGridViewRow>().Where(r=>!r.IsNewRow).Select(r=>JsonHelper.D(new object[] {"task",Cell(r,0),"hazard",Cell(r,1),"initial",Cell(r,2),"controls",Cell(r,3),"residual",Cell(r,4)})).ToList();
-                Api.Action(approve ? "/api/jobapprove" : "/api/job", JsonHelper.D(new object[] {"id",JsonHelper.S(job,"id"),"company_id",companyId,"site_id",siteId,"date",Value("date"),"from",Value("from"),"to",Value("to"),"scope",Value("scope"),"workers",Value("workers"),"ppe",Value("ppe"),"details",JsonHelper.D(new object[] {"emergency",Value("emergency"),"approver",Value("approver"),"qualification",Value("qualification"),"exclusions",Value("exclusions"),"references",Value("references"),"declaration",Value("declaration")}),"hazards",hazards}));
+                Api.Action(approve ? "/api/jobapprove" : "/api/job", JsonHelper.D(new object[] {"id",JsonHelper.S(job,"id"),"company_id",companyId,"site_id",siteId,"date",Value("date"),"from",Value("from"),"to",Value("to"),"scope",Value("scope"),"workers",Value("workers"),"ppe",Value("ppe"),"details",JsonHelper.D(new object[] {"emergency",Value("emergency"),"approver",Value("approver"),"qualification",Value("qualification"),"exclusions",Value("exclusions"),"references",Value("references"),"declaration",Value("declaration")}),"hazards",hazards,"templateKind",JsonHelper.S(d,"templateKind"),"templateVersion",JsonHelper.S(d,"templateVersion"),"templateReviewed",Value("templateReviewed")=="Reviewed for this job"}));
                 // The draft is cleared before refresh and navigation so the saved job is not
                 // overlaid by stale draft values when reopened.
-                ClearDraft(); Modified=false; RefreshState(); Navigate("Jobs");
+                ClearDraft(); Modified=false; RefreshState(); Navigate("Job Completion");
             };
             Actions.Controls.Add(Button("Save JSA / draft", () => { try { save(false); } catch (Exception ex) { Failure(ex); } }));
             // The field check runs first to highlight and focus gaps. save re-validates everything
@@ -331,7 +331,7 @@ namespace IxleNex {
             var types=JsonHelper.Obj(JsonHelper.Get(State,"fireConfig")).Keys.ToArray();
             Select("type","Equipment",types,a==null?types[0]:JsonHelper.S(a,"type")); Field("description","Description",a==null?types[0]:JsonHelper.S(a,"description"));
             ((ComboBox)Inputs["type"]).SelectedIndexChanged += (sender,args) => {
-                Field("description","Description",Value("type"));
+                if (Inputs["description"].Text == "" || types.Contains(Inputs["description"].Text)) Inputs["description"].Text = Value("type");
             };
             // Location comes from the asset, or from the session context for a new asset.
             Field("location","Location",JsonHelper.S(a ?? ctx,"location"));

@@ -21,7 +21,7 @@ namespace IxleNex
                 dialog.Controls.Add(panel);
                 panel.Controls.Add(new Label{ Text = "Select once. Your company and asset will stay selected.", Width = 490, Height = 40 });
                 var box = new ComboBox{ Width = 490, DropDownStyle = ComboBoxStyle.DropDownList }; box.Items.AddRange(TagDesigner.PhysicalPrinters().Cast<object>().ToArray()); panel.Controls.Add(box);
-                var ok = new Button{ Text = "Use printer", Width = 150, Height = 38 }; ok.Click += delegate { Api.Setting("tag_printer", JsonHelper.S(box.SelectedItem, "name")); dialog.Close(); Refresh(); }; panel.Controls.Add(ok);
+                var ok = new Button{ Text = "Use printer", Width = 150, Height = 38 }; ok.Click += delegate { Api.Setting("printSession", JsonHelper.D("printer", Convert.ToString(box.SelectedItem ?? ""))); dialog.Close(); RefreshState(); }; panel.Controls.Add(ok);
                 dialog.ShowDialog(this);
             }
         }
@@ -145,7 +145,7 @@ namespace IxleNex
                 Api.Action("archiveCompany", JsonHelper.D("id", WorkingCompany)); WorkingCompany = ""; SelectedAsset = null; DraftKey = ""; Modified = false; RefreshState(); Navigate("Companies");
             }));
             companyMaintenance.Controls.Add(Button("Deleted companies", DeletedCompanies));
-            companyMaintenance.Controls.Add(Button("Delete selected asset", delegate { if (SelectedAsset == null) throw new Exception("Choose an asset first."); if (MessageBox.Show(this, "This asset can be restored later from Recycle Bin.", "Delete asset", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; Api.Del(Id(SelectedAsset)); SelectedAsset = null; Modified=false;Refresh(); }));
+            companyMaintenance.Controls.Add(Button("Delete selected asset", delegate { if (SelectedAsset == null) throw new Exception("Choose an asset first."); if (MessageBox.Show(this, "This asset can be restored later from Recycle Bin.", "Delete asset", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; Api.Del(Id(SelectedAsset)); SelectedAsset = null; Modified=false;RefreshState(); }));
             companyMaintenance.Controls.Add(Button("Deleted assets", DeletedAssets));
             GroupCompanyTools(company, companyMaintenance);
         }

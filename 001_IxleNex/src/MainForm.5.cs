@@ -276,8 +276,9 @@ namespace IxleNex {
             searchDelay.Tick += (a, e) => { searchDelay.Stop(); pageIndex = 0; fill.Invoke(); };
 
             // The timer is stopped and disposed when the view is torn down, so it cannot fire into
-            // controls that are gone.
-            ViewCleanup = () => { searchDelay.Stop(); searchDelay.Dispose(); };
+            // controls that are gone; filling also stops the grid's disposal (Mono clears its
+            // selection) from calling show on a disposed tab control.
+            ViewCleanup = () => { searchDelay.Stop(); searchDelay.Dispose(); filling = true; };
 
             previous.Click += (a, e) => { if (pageIndex > 0) { pageIndex--; fill.Invoke(); } };
 
@@ -293,7 +294,7 @@ namespace IxleNex {
 
             Func<Dictionary<string, object>> current = () => grid.CurrentRow == null ? null : grid.CurrentRow.Tag as Dictionary<string, object>;
 
-            Actions.Controls.Add(Button("View details / history", () => { if (current.Invoke() != null) Navigate("Asset Detail"); }));
+            Actions.Controls.Add(Button("View details / history", () => { if (current.Invoke() != null) { SelectedAsset = current.Invoke(); HistoryDialog(); } }));
 
             Action edit = () => { SelectedAsset = current.Invoke(); Navigate(JsonHelper.S(SelectedAsset, "required_test") == "fire" ? "Fire Safety" : "Testing"); };
 
@@ -414,7 +415,7 @@ namespace IxleNex {
             Actions.Controls.Add(Button("Invoice completed work", () => { try { CompletedWorkInvoice(job, false); } catch (Exception ex) { MessageBox.Show(ex.Message); } }));
 
             // The current draft is saved before the invoice id changes and the draft is cleared.
-            Actions.Controls.Add(Button("View / Edit", () => { var invoice = selected(); if (invoice != null) { SaveDraft(); State["invoiceId"] = Convert.ToInt32(JsonHelper.Get(invoice, "id")); SetDraft(null); Navigate("Invoice Detail"); } }));
+            Actions.Controls.Add(Button("View / Edit", () => { var invoice = selected(); if (invoice != null) { SaveDraft(); State["invoiceId"] = Convert.ToInt32(JsonHelper.Get(invoice, "id")); SetDraft(null); InvoiceEditor(invoice); } }));
 
             Actions.Controls.Add(Button("Export PDF", () => { var invoice = selected(); if (invoice != null) Download("/api/export", "&type=invoice&format=pdf&id=" + JsonHelper.Get(invoice, "id"), JsonHelper.S(invoice, "number") + ".pdf"); }));
 
@@ -587,8 +588,8 @@ namespace IxleNex {
                 var cancelButton = Button("Cancel", form.Close); buttons.Controls.Add(cancelButton);
 
                 // In quiet mode the dialog confirms itself 250 ms after it appears, using the
-                // preselected items.
-                load(); if (Quiet) form.Shown += delegate { Task.Delay(250).ContinueWith(t => L(() => buttons.Controls.OfType<Button>().First(b => b.Text == "Use selected work").PerformClick())); };
+                // preselected items and a per-item rate of 5 when none is entered.
+                load(); if (Quiet) form.Shown += delegate { Task.Delay(250).ContinueWith(t => L(() => { if (rate.Value <= 0) rate.Value = 5; buttons.Controls.OfType<Button>().First(b => b.Text == "Use selected work").PerformClick(); })); };
 
                 // Closing or cancelling leaves the invoice editor untouched.
                 if (form.ShowDialog(this) != DialogResult.OK) return;

@@ -127,7 +127,7 @@ internal void Navigate(string page){
 // The same pages also need a site in the current context.
 if(WorkingCompany!=""&&System.Linq.Enumerable.Contains(new[]{"Testing","Fire Safety","Job Completion","Asset Register","Reports","Due Sites"},page)&&JsonHelper.S(Context(),"site_id")=="")page="Companies";
 Page=page;ClearView();
- switch(page){case "Enquiries / quotes":Enquiries();break;case "Dashboard":Dashboard();break;case "Companies":CompanyStart();break;case "Asset Register":Register();break;case "Due Sites":Register(false,true);break;case "Testing":Testing();break;case "Fire Safety":Testing(true);break;case "Reports":Reports();break;case "Invoices":Invoices();break;case "Job Completion":Jobs();break;case "Tag Designer":TagSettings();break;case "Settings":Settings();break;case "Saved Drafts":Drafts();break;}
+ switch(page){case "Enquiries / quotes":Enquiries();break;case "Dashboard":Dashboard();break;case "Companies":CompanyStart();break;case "Asset Register":Register();break;case "Due Sites":Register(false,true);break;case "Testing":Testing();break;case "Fire Safety":Testing(true);break;case "Reports":Reports();break;case "Invoices":Invoices();break;case "Job Completion":Jobs();break;case "Tag Designer":TagSettings();break;case "Settings":Settings();break;case "Saved Drafts":Drafts();break;case "Customer CRM":CustomerCrm();break;}
  // Loading stays true while the draft is restored, so the TextChanged and SelectedIndexChanged
  // events this raises reach Changed and are ignored. The restored draft is therefore not re-saved
  // at once.

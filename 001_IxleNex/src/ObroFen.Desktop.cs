@@ -42,7 +42,7 @@ namespace IxleNex {
             // Every field is sent back with only done changed, so the record keeps its content.
             // The view is then rebuilt from refreshed state.
             Actions.Controls.Add(Button("Mark complete",delegate{var r=selected(); if(r==null)throw new Exception("Select an entry."); Api.Action("crm",JsonHelper.D(new object[]{"id",JsonHelper.Get(r,"id"),"company_id",JsonHelper.Get(r,"company_id"),"site_id",JsonHelper.Get(r,"site_id"),"kind",JsonHelper.S(r,"kind"),"title",JsonHelper.S(r,"title"),"notes",JsonHelper.S(r,"notes"),"date",JsonHelper.S(r,"date"),"time",JsonHelper.S(r,"time"),"done","true"})); RefreshState(); CustomerCrm();}));
-            Actions.Controls.Add(Button("Quote → invoice",delegate{CustomerCrm();})); Actions.Controls.Add(Button("Back",()=>Navigate("Companies")));
+            Actions.Controls.Add(Button("Quote → invoice",delegate{var r=selected(); if(r==null || JsonHelper.S(r,"kind")!="quote")throw new Exception("Select a quote first."); Api.Action("crm",JsonHelper.D(new object[]{"company_id",WorkingCompany,"site_id",FileSite(),"id",JsonHelper.Get(r,"id"),"action","convert"})); RefreshState(); Navigate("Invoices");})); Actions.Controls.Add(Button("Back",()=>Navigate("Companies")));
             Loading=false; FitLayout();
         }
         string FormatInvoiceRevision(object record) {
@@ -171,9 +171,9 @@ namespace IxleNex {
             Field("title","Quote description","Service quote");Field("date","Quote date",Today());Field("validUntil","Valid until",DateTime.Today.AddDays(30).ToString("yyyy-MM-dd"));Field("gst","GST %","10");Field("notes","Scope / exclusions","",true);Field("terms","Payment / work terms","Work dates to be agreed on acceptance.",true);Field("workDates","Start / finish dates","To be agreed");Field("paymentMethod","Payment method",JsonHelper.S(JsonHelper.Get(State,"business"),"bank"));
             // Enquiry quotes have no customer file, so no assets are loaded for them.
             ActiveGrid=Grid(new[]{"description","qty","price"},true,240); if(!enquiry)LoadInvoiceAssets(WorkingCompany); AddInvoicePricing();
-            // The draft file is deleted only after the save call returns. If the save throws, the
-            // draft survives for the next open.
-            Actions.Controls.Add(Button("Save quote",delegate{var rec=Api.Action("quotation",JsonHelper.D(new object[]{"id",JsonHelper.Get(existing,"id"),"company_id",enquiry?"":WorkingCompany,"site_id",FileSite(),"enquiry",enquiry?"true":"","lines",Rows()}));if(DraftKey!=null)File.Delete(DraftPath(DraftKey));RefreshState();if(enquiry)Enquiries();else CustomerCrm();}));
+            // The draft is cleared only after the save call returns. If the save throws, the draft
+            // survives for the next open. Every editor value is sent with the lines.
+            Actions.Controls.Add(Button("Save quote",delegate{var values=Values();foreach(var kv in JsonHelper.D(new object[]{"id",JsonHelper.Get(existing,"id"),"company_id",enquiry?"":WorkingCompany,"site_id",FileSite(),"enquiry",enquiry?"true":"","lines",Rows()}))values[kv.Key]=kv.Value;var rec=Api.Action("quotation",values);ClearDraft();RefreshState();if(enquiry)Enquiries();else CustomerCrm();}));
             Actions.Controls.Add(Button("Back",delegate{if(enquiry)Enquiries();else CustomerCrm();}));
             // Only inputs whose key exists on the record are overwritten; the others keep their
             // defaults. Grid lines are replaced wholesale.
