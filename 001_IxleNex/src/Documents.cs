@@ -44,7 +44,7 @@ static class Documents {
         }
         public void Text(string text, double size = 10, bool bold = false, double x = Left, double width = Width) { var f = F(size, bold); foreach (var l in Wrap(text, f, width)) { Room(size + 5); g.DrawString(l, f, XBrushes.Black, new XRect(x, y, width, size + 5), XStringFormats.TopLeft); y += size + 5; } }
         public void Gap(double h = 8) { y += h; }
-        public void Field(string label, string value) { if ((value ?? "").Trim() == "") return; Room(15); g.DrawString(label, F(9, true), XBrushes.DimGray, new XRect(Left, y, 160, 14), XStringFormats.TopLeft); var f = F(10, false); var lines = Wrap(value, f, Width - 170); foreach (var l in lines) { Room(15); g.DrawString(l, f, XBrushes.Black, new XRect(Left + 170, y, Width - 170, 14), XStringFormats.TopLeft); y += 14; } y += 2; }
+        public void Field(string label, string value) { if ((value ?? "").Trim() == "") return; Room(15); var top = y; var f = F(10, false); foreach (var l in Wrap(label, F(9, true), 175)) { g.DrawString(l, F(9, true), XBrushes.DimGray, new XRect(Left, y, 175, 14), XStringFormats.TopLeft); y += 13; } var end = y; y = top; foreach (var l in Wrap(value, f, Width - 185)) { Room(15); g.DrawString(l, f, XBrushes.Black, new XRect(Left + 185, y, Width - 185, 14), XStringFormats.TopLeft); y += 14; } y = Math.Max(y, end) + 2; }
         public void Logo(string dataUrl) {
             if ((dataUrl ?? "").IndexOf(',') < 0) return;
             try { using (var ms = new MemoryStream(Convert.FromBase64String(dataUrl.Split(',')[1]))) { var img = XImage.FromStream(ms); double h = 50, w = Math.Min(160, img.PixelWidth * h / Math.Max(1, img.PixelHeight)); g.DrawImage(img, Left + Width - w, 36, w, h); } } catch { }

@@ -87,10 +87,10 @@ class RecallForm : Form {
   use.Click+=(s,e)=>Pick(grid.CurrentRow==null?null:grid.CurrentRow.Tag as Dictionary<string,object>);cancel.Click+=(s,e)=>Close();grid.CellDoubleClick+=(s,e)=>{if(e.RowIndex>=0)Pick(grid.Rows[e.RowIndex].Tag as Dictionary<string,object>);};
   Fill();Shown+=(s,e)=>search.Focus();
  }
- List<Dictionary<string,object>> Found(){var q=search.Text.Trim().ToLowerInvariant();return assets.Where(a=>q==""||string.Join(" ",JsonHelper.S(a,"number"),JsonHelper.S(a,"description"),JsonHelper.S(JsonHelper.Get(a,"test_details"),"serial")).ToLowerInvariant().Contains(q)).ToList();}
- void Fill(){grid.Rows.Clear();foreach(var a in Found().Take(200)){int i=grid.Rows.Add(JsonHelper.S(a,"number"),JsonHelper.S(a,"description"),JsonHelper.S(a,"location"),JsonHelper.S(JsonHelper.Get(a,"test_details"),"serial"),JsonHelper.S(a,"due"));grid.Rows[i].Tag=a;}}
+ List<Dictionary<string,object>> Found(string text){var q=text.Trim().ToLowerInvariant();return assets.Where(a=>q==""||string.Join(" ",JsonHelper.S(a,"number"),JsonHelper.S(a,"description"),JsonHelper.S(JsonHelper.Get(a,"test_details"),"serial")).ToLowerInvariant().Contains(q)).ToList();}
+ void Fill(){grid.Rows.Clear();foreach(var a in Found(search.Text).Take(200)){int i=grid.Rows.Add(JsonHelper.S(a,"number"),JsonHelper.S(a,"description"),JsonHelper.S(a,"location"),JsonHelper.S(JsonHelper.Get(a,"test_details"),"serial"),JsonHelper.S(a,"due"));grid.Rows[i].Tag=a;}}
  /// <summary>An exact number (as a scanner sends it) wins; otherwise a single match.</summary>
- internal Dictionary<string,object> Match(string text){var exact=assets.FirstOrDefault(a=>string.Equals(JsonHelper.S(a,"number"),text.Trim(),StringComparison.OrdinalIgnoreCase));if(exact!=null)return exact;var found=Found();return found.Count==1?found[0]:null;}
+ internal Dictionary<string,object> Match(string text){var exact=assets.FirstOrDefault(a=>string.Equals(JsonHelper.S(a,"number"),text.Trim(),StringComparison.OrdinalIgnoreCase));if(exact!=null)return exact;var found=Found(text);return found.Count==1?found[0]:null;}
  void Pick(Dictionary<string,object> asset){if(asset==null){MessageBox.Show(this,"Choose one asset from the list.","Recall asset");return;}Selected=asset;Close();}
 }
 }

@@ -80,7 +80,7 @@ public class CoreTests {
             int companies = h.Rows("companies").Count; Assert.Equal(2, companies);
             Assert.Equal(false, h.Api.Action("demo", JsonHelper.D()));
             Assert.Equal(companies, h.Rows("companies").Count);
-            var first = JsonHelper.Get(h.Rows("sites")[0], "id"); Assert.NotEmpty(h.Rows("assets").Where(a => JsonHelper.S(a, "site_id") == Convert.ToString(first)));
+            var first = JsonHelper.Get(h.Rows("sites")[0], "id"); Assert.Contains(h.Rows("assets"), a => JsonHelper.S(a, "site_id") == Convert.ToString(first));
             Assert.All(h.Rows("assets"), a => Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), JsonHelper.S(a, "date")));
             var a1 = Convert.ToInt32(h.Api.Action("company", JsonHelper.D("name", "A"))); var a2 = Convert.ToInt32(h.Api.Action("company", JsonHelper.D("name", "B")));
             Assert.True(a2 > a1 && a1 > 2);

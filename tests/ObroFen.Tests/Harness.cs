@@ -27,6 +27,9 @@ public sealed class Harness : IDisposable {
     public Dictionary<string,Control> Inputs { get { return Form.Inputs; } }
     public static IEnumerable<Control> All(Control c) { foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; } }
     public Button Click(string text) { var b = All(Form).OfType<Button>().First(x => x.Text == text && x.Visible); b.PerformClick(); Application.DoEvents(); return b; }
+    /// <summary>Runs open (which shows a modal dialog) and hands the dialog to act once it is shown.</summary>
+    public static void WithDialog(Action open, Action<Form> act) { var t = new Timer { Interval = 40 }; var before = Application.OpenForms.Cast<Form>().ToList(); t.Tick += (s, e) => { var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => !before.Contains(x) && x.Visible); if (f == null) return; t.Stop(); act(f); }; t.Start(); try { open(); } finally { t.Stop(); t.Dispose(); } }
+    public string Exports { get { return Path.Combine(Folder, "exports"); } }
     public void Dispose() { if (form != null) { form.Close(); form.Dispose(); } Api.Dispose(); try { Directory.Delete(Folder, true); } catch { } }
 }
 }
