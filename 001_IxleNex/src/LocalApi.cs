@@ -85,7 +85,7 @@ public sealed class LocalApi : IDisposable {
     static string Today() { return DateTime.Today.ToString("yyyy-MM-dd"); }
     void Save() {
         var tmp = Path.Combine(DataPath, ".obrofen-data-" + Guid.NewGuid().ToString("N") + ".tmp");
-        try { File.WriteAllText(tmp, JsonHelper.Json.Serialize(db), Encoding.UTF8); if (File.Exists(StorePath)) File.Replace(tmp, StorePath, null); else File.Move(tmp, StorePath); }
+        try { File.WriteAllText(tmp, JsonHelper.Json.Serialize(db), new UTF8Encoding(false)); if (File.Exists(StorePath)) File.Replace(tmp, StorePath, null); else File.Move(tmp, StorePath); }
         finally { if (File.Exists(tmp)) File.Delete(tmp); }
     }
     void Live() { if (disposed) throw new ObjectDisposedException("LocalApi", "The data store is closed."); }

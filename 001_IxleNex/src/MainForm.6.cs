@@ -20,7 +20,7 @@ public partial class MainForm : Form {
   for(int i=0;i<2;i++){var col=new FlowLayoutPanel{Dock=DockStyle.Fill,BackColor=Color.White,Padding=new Padding(18),FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Margin=new Padding(i==0?0:6,0,i==0?6:0,0)};
     cols[i]=col;split.Controls.Add(col,i,0);col.Controls.Add(new Label{UseMnemonic=false,Text=i==0?"ASSET & TEST RESULT":"EQUIPMENT DETAILS & NOTES",AutoSize=true,Font=new Font("Segoe UI",12,FontStyle.Bold),ForeColor=Teal,Margin=new Padding(0,0,0,16)});
     // Rerun the whole layout on every resize so labels wrap at the column width, never narrower
-    // than 100.
+    // than 100. Each field row ends below its editor, so the label above it never clips it.
     col.Resize+=delegate{col.Controls.Cast<Control>().OfType<Label>().ToList().ForEach(l=>l.MaximumSize=new Size(Math.Max(100,col.ClientSize.Width-16),0));
      foreach(var p in col.Controls.Cast<Control>().OfType<FlowLayoutPanel>()){int cw=Math.Max(360,col.ClientSize.Width-50);p.Width=cw;var child=p.Controls.Cast<Control>().FirstOrDefault(c=>c is TextBox||c is ComboBox||c is MonthCalendar||c is DataGridView);
       // Row panels hold two cells per row, for example cw=600 gives each=296 and 292-pixel cells,
@@ -28,12 +28,13 @@ public partial class MainForm : Form {
       // non-label control, or Max throws.
       if(p.FlowDirection==FlowDirection.LeftToRight){bool wide=(string)p.Tag=="wide-field";int each=(cw-8)/2;int cellWidth=wide?Math.Max(520,cw-4):Math.Max(170,each-4);foreach(Label l in p.Controls.Cast<Control>().Where(c=>c is Label)){l.Margin=wide?new Padding(0,0,4,0):new Padding(0,3,4,0);l.Width=cellWidth;}foreach(Control c in p.Controls.Cast<Control>().Where(c=>!(c is Label))){if(c is MonthCalendar){{var cal=(MonthCalendar)c;cal.MaximumSize=new Size(cw-2,10000);cal.Width=wide?Math.Min(360,cw-2):Math.Max(170,each-4);cal.Height=GetMonthCalendarBounds(cal).Height;}}else{c.Margin=wide?new Padding(0,0,4,0):new Padding(0,3,4,0);c.Width=wide?cellWidth:each-4;}}p.Height=Math.Max(p.Height,p.Controls.Cast<Control>().Where(c=>!(c is Label)).Max(c=>c.Top+c.Height)+6);}
       else{double labelWidth=Math.Min(300,cw*.42);double fieldWidth=cw-labelWidth-16;foreach(Label l in p.Controls.Cast<Control>().Where(c=>c is Label)){l.Margin=new Padding(0,5,10,0);l.Width=(int)labelWidth;}foreach(Control c in p.Controls.Cast<Control>().Where(c=>!(c is Label))){if(c is MonthCalendar){var cal=(MonthCalendar)c;cal.MaximumSize=new Size(cw-2,10000);cal.Width=Math.Min((int)fieldWidth,360);cal.Height=GetMonthCalendarBounds(cal).Height;}else{c.Margin=new Padding(0,2,0,0);c.Width=(int)fieldWidth;}}}
-      if(child!=null)p.Height=Math.Max(child.Height+20,40);if(child is TextBox t && t.Multiline)t.Height=110;
+      if(child is TextBox t && t.Multiline)t.Height=110;if(child!=null)FitRow(p);
      }};}
   // Only these keys go to the left column; every other field goes to the right.
   var asset=new[]{"description","location","type","profile","result","date","interval","due","failure"};
   // The key is the Inputs entry whose control sits inside this panel. It is null when none does,
-  // and that sends the panel to the right column.
+  // and that sends the panel to the right column. Grids and the button rows (More details; Change
+  // company / site with Recall, New asset and the fire procedure buttons) are kept.
   foreach(var control in controls){Body.Controls.Remove(control);var fieldProperties=control as FlowLayoutPanel;var key=Inputs.FirstOrDefault(x=>control.Contains(x.Value)).Key;
    if(fieldProperties!=null && Convert.ToString(fieldProperties.Tag)=="field"){
     fieldProperties.Width=520;fieldProperties.WrapContents=false;fieldProperties.FlowDirection=FlowDirection.TopDown;fieldProperties.AutoSize=false;fieldProperties.Margin=new Padding(0,0,0,6);
@@ -42,8 +43,8 @@ public partial class MainForm : Form {
     if(label!=null){label.Margin=Padding.Empty;label.Width=510;label.Height=28;label.Font=new Font("Segoe UI",10,FontStyle.Bold);label.ForeColor=Color.FromArgb(71,85,105);}
     // The extra 44 pixels leave room for the 28-pixel label above the editor.
     if(editor!=null){editor.Margin=new Padding(0,2,0,0);editor.Width=510;fieldProperties.Height=editor.Height+44;}
-    cols[asset.Contains(key)?0:1].Controls.Add(fieldProperties);
-   } else if(control is DataGridView || (fieldProperties != null && fieldProperties.Controls.Cast<Control>().OfType<Button>().Any(b=>b.Text=="More details"))){control.Width=520;cols[1].Controls.Add(control);}
+    cols[asset.Contains(key)?0:1].Controls.Add(fieldProperties);var shown=fieldProperties;shown.VisibleChanged+=delegate{if(shown.Visible)FitRow(shown);};
+   } else if(control is DataGridView || (fieldProperties != null && fieldProperties.Controls.Cast<Control>().OfType<Button>().Any(b=>b.Text=="More details"||b.Text=="Change company / site"))){control.Width=520;cols[1].Controls.Add(control);}
    else control.Dispose();}
   Body.Controls.Add(split);
   var pass=Button("PASS  Ctrl+R",()=>SetResult("PASS"));pass.BackColor=Color.FromArgb(209,250,229);Actions.Controls.Add(pass);

@@ -39,7 +39,7 @@ public partial class MainForm : Form {
   Title.Text="Business settings";DraftKey="native-settings";var b=JsonHelper.Get(State,"business");
   Note("Your business details print on tags, invoices, quotes and job documents. Everything is stored on this computer.");
   foreach(var f in new[]{new[]{"business","Business legal name *"},new[]{"trading","Trading name"},new[]{"abn","ABN"},new[]{"phone","Phone"},new[]{"email","Email"},new[]{"address","Address"}})Field(f[0],f[1],JsonHelper.S(b,f[0]));
-  Field("bank","Bank / payment details",JsonHelper.S(b,"bank"),true);Field("operator","Tester ({operator} on tags)",JsonHelper.S(b,"operator"));Field("licence","Licence / qualification",JsonHelper.S(b,"licence"));
+  Field("bank","Bank / payment details",JsonHelper.S(b,"bank"),true);Field("operator","Tester ({operator})",JsonHelper.S(b,"operator"));Field("licence","Licence / qualification",JsonHelper.S(b,"licence"));
   var logo=Row();logo.Controls.Add(new Label{Text="Logo",Width=190,Height=30,TextAlign=ContentAlignment.MiddleLeft});logo.Controls.Add(Button("Choose logo…",ChooseLogo));logo.Controls.Add(Button("Remove logo",()=>{LogoData="";SetLogo("");Logo.Visible=false;Modified=true;Changed();}));
   Note("Data folder: "+Api.DataPath);
   Actions.Controls.Add(Button("Save business profile",()=>{if(Value("business").Trim()=="")throw new Exception("Enter your business name.");var d=Values();d["logo"]=LogoData;Api.Setting("business",d);Done("Business profile saved.");}));
@@ -49,6 +49,11 @@ public partial class MainForm : Form {
  void ChooseLogo(){using(var open=new OpenFileDialog{Title="Choose your logo",Filter="Images|*.png;*.jpg;*.jpeg;*.bmp;*.gif"}){if(open.ShowDialog(this)!=DialogResult.OK)return;using(var src=Image.FromFile(open.FileName)){double k=Math.Min(1,400.0/Math.Max(src.Width,src.Height));using(var small=new Bitmap(src,Math.Max(1,(int)(src.Width*k)),Math.Max(1,(int)(src.Height*k))))using(var ms=new MemoryStream()){small.Save(ms,ImageFormat.Png);LogoData="data:image/png;base64,"+Convert.ToBase64String(ms.ToArray());}}SetLogo(LogoData);Modified=true;Changed();}}
  void BackupData(){using(var save=new SaveFileDialog{Filter="ObroFen backup|*.json",FileName="ObroFen backup "+DateTime.Now.ToString("yyyy-MM-dd HHmm")+".json"}){if(save.ShowDialog(this)!=DialogResult.OK)return;WriteExportFile(save.FileName,Api.Download("/api/backup",""));Status.Text="Backup saved: "+save.FileName;}}
  void RestoreBackup(){using(var open=new OpenFileDialog{Title="Restore an ObroFen backup",Filter="ObroFen backup|*.json;*.sqlite|All files|*.*"}){if(open.ShowDialog(this)!=DialogResult.OK)return;if(MessageBox.Show(this,"Replace every current record with this backup? Changes made since the backup are lost.","Restore backup",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;SaveDraft();Api.Restore(open.FileName);WorkingCompany="";SelectedAsset=null;DraftKey="";Modified=false;RefreshState();Navigate("Companies");Status.Text="Backup restored.";}}
+ /// <summary>
+ /// Sizes an inspection-desk field row to its stacked label and editor, whether or not it is shown
+ /// yet; a row shown later (FAIL's reason, polarity, RCD) is laid out again and repainted.
+ /// </summary>
+ void FitRow(FlowLayoutPanel p){p.Height=Math.Max(40,p.Padding.Vertical+p.Controls.Cast<Control>().Sum(c=>c.Height+c.Margin.Vertical)+6);if(p.Visible){p.PerformLayout();if(p.Parent!=null)p.Parent.PerformLayout();p.Invalidate(true);}}
  /// <summary>The value, or the record's details value, or an em dash when both are empty.</summary>
  string Blank(object record,string key){var v=JsonHelper.S(record,key);if(v.Trim()=="")v=JsonHelper.S(JsonHelper.Get(record,"details"),key);return v.Trim()==""?"—":v;}
  string Ddmm(string iso){DateTime d;if(iso=="")return "";return DateTime.TryParseExact(iso,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out d)?d.ToString("dd/MM/yy"):iso;}

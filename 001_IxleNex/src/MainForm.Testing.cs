@@ -59,7 +59,7 @@ public partial class MainForm : Form {
   SaveDraft();ClearView();Title.Text="Deleted assets";var grid=Grid(new[]{"Asset","Description","Location","Type","Deleted"},false,380);
   foreach(var a in JsonHelper.Rows(JsonHelper.Get(State,"archivedAssets")).Where(x=>InFile(x))){var n=grid.Rows.Add(JsonHelper.S(a,"number"),JsonHelper.S(a,"description"),JsonHelper.S(a,"location"),JsonHelper.S(a,"type"),JsonHelper.S(a,"deletedAt"));grid.Rows[n].Tag=a;}
   Actions.Controls.Add(Button("Restore asset",()=>{if(grid.SelectedRows.Count==0)throw new Exception("Choose one deleted asset.");Api.Action("archiveAsset",JsonHelper.D("id",Id((Dictionary<string,object>)grid.SelectedRows[0].Tag),"restore",true));RefreshState();Navigate("Asset Register");}));
-  Actions.Controls.Add(Button("Back",()=>Navigate("Asset Register")));Loading=false;
+  Actions.Controls.Add(Button("Back",()=>Navigate("Asset Register")));Loading=false;FitLayout();
  }
  void OpenAssetForEdit(Dictionary<string,object> asset){if(asset==null)throw new Exception("Select an asset first.");SaveDraft();if(JsonHelper.S(asset,"company_id")!=WorkingCompany||JsonHelper.S(asset,"site_id")!=FileSite())ActivateCompany(JsonHelper.S(asset,"company_id"),JsonHelper.S(asset,"site_id"));SelectedAsset=asset;Navigate(IsFire(asset)?"Fire Safety":"Testing");}
  /// <summary>Where a download goes: the save dialog's choice, or in quiet mode the data folder's exports.</summary>
