@@ -18,7 +18,7 @@ public partial class MainForm : Form {
  }
  /// <summary>Every stored draft with its page, company, site and time; Open resumes it where it was made.</summary>
  void Drafts(){
-  Title.Text="Saved drafts";Note("Unfinished work is kept on this PC as you type. Open a draft to carry on where you left it.");
+  RefreshState();Title.Text="Saved drafts";Note("Unfinished work is kept on this PC as you type. Open a draft to carry on where you left it.");
   var grid=Grid(new[]{"Draft","Page","Company","Site","Saved"},false,420);var drafts=JsonHelper.Obj(JsonHelper.Get(State,"drafts"));
   foreach(var kv in drafts.OrderByDescending(x=>JsonHelper.S(x.Value,"savedAt"))){var v=JsonHelper.Get(kv.Value,"values");var what=new[]{"description","title","contactName","number","notes","scope","business"}.Select(k=>JsonHelper.S(v,k)).FirstOrDefault(x=>x.Trim()!="")??"";var company=JsonHelper.Rows(JsonHelper.Get(State,"companies")).FirstOrDefault(c=>JsonHelper.S(c,"id")==JsonHelper.S(kv.Value,"company_id"));var site=JsonHelper.Rows(JsonHelper.Get(State,"sites")).FirstOrDefault(s=>JsonHelper.S(s,"id")==JsonHelper.S(kv.Value,"site_id"));int i=grid.Rows.Add(what==""?kv.Key:what.Split('\n')[0],JsonHelper.S(kv.Value,"page"),JsonHelper.S(company,"name"),JsonHelper.S(site,"name"),JsonHelper.S(kv.Value,"savedAt"));grid.Rows[i].Tag=kv.Key;}
   Func<string> key=()=>{if(grid.CurrentRow==null)throw new Exception("Select a draft.");return (string)grid.CurrentRow.Tag;};

@@ -96,8 +96,8 @@ public sealed class TagDesigner : Form {
         Message.BringToFront();
         SaveTimer = new Timer { Interval = 400 };
         // Debounced draft save. When ReadDesign throws, nothing is saved and the message is shown
-        // instead.
-        SaveTimer.Tick += delegate { SaveTimer.Stop(); try { Dictionary<string,object> d = ReadDesign(); OwnerApp.Api.Setting("draft", JsonHelper.D("key","native-tagdesigner","draft",JsonHelper.D("native", true, "page", "Tag Designer", "design", d))); Message.Text="Design draft saved locally. Use Save design to apply it."; } catch(Exception ex) { Message.Text=ex.Message; } };
+        // instead. A saved-only designer (direct printing) and a disposed one save no draft.
+        SaveTimer.Tick += delegate { SaveTimer.Stop(); if (savedOnly || IsDisposed) return; try { Dictionary<string,object> d = ReadDesign(); OwnerApp.Api.Setting("draft", JsonHelper.D("key","native-tagdesigner","draft",JsonHelper.D("native", true, "page", "Tag Designer", "design", d))); Message.Text="Design draft saved locally. Use Save design to apply it."; } catch(Exception ex) { Message.Text=ex.Message; } };
         Items.CellValueChanged += (s,e)=>Changed();
         Items.RowsRemoved += (s,e)=>Changed();
         foreach (var control in new[]{WidthMm,HeightMm,OffsetX,OffsetY,MarginMm,Copies}) control.ValueChanged += (s,e)=>Changed();
@@ -274,7 +274,7 @@ public sealed class TagDesigner : Form {
                 Alignment=JsonHelper.S(e,"align")=="Center"?StringAlignment.Center:JsonHelper.S(e,"align")=="Right"?StringAlignment.Far:StringAlignment.Near,
                 FormatFlags=StringFormatFlags.NoWrap,
                 Trimming=StringTrimming.None
-            }) g.DrawString(Expand(JsonHelper.S(e,"text")),f,b,rect,fmt);
+            }) TextMeasure.Draw(g,Expand(JsonHelper.S(e,"text")),f,b,rect,fmt);
         }
     }
     /// <summary>
