@@ -311,7 +311,10 @@ public sealed class LocalApi : IDisposable {
         if (enquiry && JsonHelper.S(r, "converted") == "") { r["company_id"] = ""; r["site_id"] = ""; }
         return r["id"];
     }
-    /// <summary>Accepting an enquiry quote creates its customer company and site and files the quote under them.</summary>
+    /// <summary>
+    /// Accepting an enquiry quote creates its customer company and site, files the quote under them
+    /// and invoices its lines.
+    /// </summary>
     object ConvertEnquiry(Dictionary<string,object> p) {
         var q = Find(T("crm"), JsonHelper.Get(p, "id")); if (q == null || !Truthy(JsonHelper.Get(q, "enquiry"))) throw new Exception("Select an enquiry quote.");
         if (JsonHelper.S(q, "converted") != "") throw new Exception("This enquiry was already accepted.");
@@ -319,7 +322,8 @@ public sealed class LocalApi : IDisposable {
         var cid = SaveCompany(JsonHelper.D("name", name, "code", "", "details", JsonHelper.D("address", JsonHelper.S(q, "address"), "abn", "", "email", JsonHelper.S(q, "email"), "phone", JsonHelper.S(q, "phone"), "contact", name)));
         var sid = SaveSite(JsonHelper.D("company_id", cid, "name", JsonHelper.S(q, "siteName").Trim() == "" ? name : JsonHelper.S(q, "siteName").Trim(), "code", "", "address", JsonHelper.S(q, "address")));
         q["company_id"] = cid; q["site_id"] = sid; q["converted"] = DateTime.Now.ToString("yyyy-MM-dd");
-        return JsonHelper.D("company_id", cid, "site_id", sid);
+        if (JsonHelper.Rows(JsonHelper.Get(q, "lines")).Count > 0) q["invoice_id"] = SaveInvoice(JsonHelper.D("company_id", cid, "date", Today(), "due", DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"), "details", JsonHelper.D("site_id", sid, "lines", JsonHelper.Get(q, "lines"), "gst", JsonHelper.Get(q, "gst"), "notes", "From quotation QT-" + JsonHelper.S(q, "id").PadLeft(5, '0') + ". " + JsonHelper.S(q, "title"), "quote_id", q["id"])));
+        return JsonHelper.D("company_id", cid, "site_id", sid, "invoice_id", JsonHelper.Get(q, "invoice_id"));
     }
 
     /// <summary>Starter content of a job's JSA and completion declaration.</summary>

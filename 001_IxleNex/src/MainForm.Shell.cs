@@ -64,8 +64,9 @@ public partial class MainForm : Form {
  IEnumerable<Choice> SiteChoices(string companyId){return JsonHelper.Rows(JsonHelper.Get(State,"sites")).Where(s=>JsonHelper.S(s,"company_id")==companyId&&Active(s)).Select(s=>new Choice(JsonHelper.S(s,"id"),JsonHelper.S(s,"name")+(JsonHelper.S(s,"code")==""?"":" ("+JsonHelper.S(s,"code")+")")));}
  /// <summary>
  /// A free grid's height follows its rows, capped at the height it was built with (kept as its
- /// MaximumSize). Docked grids and workspace panels are sized by their containers.
+ /// MaximumSize), never below three rows, with room for the new-row placeholder; when every row fits
+/// it scrolls back to the first. Docked grids and workspace panels are sized by their containers.
  /// </summary>
- new void AutoSize(DataGridView g){if(g.Dock!=DockStyle.None||Convert.ToString(g.Tag)=="workspace-panel")return;if(g.MaximumSize.Height==0)g.MaximumSize=new Size(0,g.Height);int need=g.ColumnHeadersHeight+g.Rows.GetRowsHeight(DataGridViewElementStates.Visible)+4;g.Height=Math.Max(Math.Min(120,g.MaximumSize.Height),Math.Min(need,g.MaximumSize.Height));}
+ new void AutoSize(DataGridView g){if(g.Dock!=DockStyle.None||Convert.ToString(g.Tag)=="workspace-panel")return;if(g.MaximumSize.Height==0)g.MaximumSize=new Size(0,g.Height);int row=g.RowTemplate.Height,need=g.ColumnHeadersHeight+g.Rows.GetRowsHeight(DataGridViewElementStates.Visible)+(g.AllowUserToAddRows?row:0)+4;g.Height=Math.Max(Math.Min(g.ColumnHeadersHeight+3*row+4,g.MaximumSize.Height),Math.Min(need,g.MaximumSize.Height));if(need<=g.Height&&g.Rows.Count>0&&g.FirstDisplayedScrollingRowIndex>0)g.FirstDisplayedScrollingRowIndex=0;}
 }
 }

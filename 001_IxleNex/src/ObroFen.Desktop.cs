@@ -34,7 +34,7 @@ namespace IxleNex {
             // The foreach variable is captured separately per iteration, so each button adds its
             // own kind.
             foreach(string k in new[]{"note","followup","appointment"}) Actions.Controls.Add(Button("Add "+k,delegate{CrmAdd(k);}));
-            Actions.Controls.Add(Button("Edit selected",delegate{var r=selected(); if(r==null)throw new Exception("Select an entry."); CrmAdd(JsonHelper.S(r,"kind"),r);}));
+            Actions.Controls.Add(Button("Edit selected",delegate{var r=selected(); if(r==null)throw new Exception("Select an entry."); EditCrmRecord(r);}));
             Actions.Controls.Add(Button("New quote",QuoteForm));
             Actions.Controls.Add(Button("Quotation PDF",delegate{var r=selected(); if(r==null || JsonHelper.S(r,"kind")!="quote")throw new Exception("Select a quote first."); DownloadReport("/api/pdf","kind=quote&id="+JsonHelper.S(r,"id"));}));
             Actions.Controls.Add(Button("Email quotation",delegate{var r=selected(); if(r==null || JsonHelper.S(r,"kind")!="quote")throw new Exception("Select a quote first."); EmailQuote(r);}));

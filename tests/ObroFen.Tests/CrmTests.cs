@@ -60,6 +60,7 @@ public class CrmTests {
             Pick(h, r => (string)r.Cells[1].Value == "Bay Bakery"); h.Click("Accept / create invoice");
             var company = h.Rows("companies").Single(c => JsonHelper.S(c, "name") == "Bay Bakery"); Assert.Equal("orders@bay.example", JsonHelper.S(JsonHelper.Get(company, "details"), "email"));
             var site = h.Rows("sites").Single(s => JsonHelper.S(s, "company_id") == JsonHelper.S(company, "id")); Assert.Equal("Bay St shop", JsonHelper.S(site, "name"));
+            Assert.Equal(6600, JsonHelper.N(JsonHelper.Get(h.Rows("invoices").Single(i => JsonHelper.S(i, "company_id") == JsonHelper.S(company, "id")), "details"), "total")); Assert.NotEqual("", JsonHelper.S(h.Rows("crm").Single(), "invoice_id"));
             Assert.Equal(JsonHelper.S(company, "id"), h.Field<string>("WorkingCompany")); Assert.Equal("native-invoice:new-c" + JsonHelper.S(company, "id") + "-s" + JsonHelper.S(site, "id"), h.Field<string>("DraftKey"));
             Assert.Throws<Exception>(() => h.Api.Action("convert-enquiry", JsonHelper.D("id", JsonHelper.Get(q, "id"))));
         }
