@@ -10,10 +10,13 @@ namespace IxleNex {
 public partial class MainForm : Form {
  /// <summary>Set by a job before it opens Invoices: a company, site and service period to bill, or a keyword to list.</summary>
  Dictionary<string,string> invoiceTarget;
- /// <summary>The working site's invoices (every invoice without a working company); consumes invoiceTarget first.</summary>
+ /// <summary>
+ /// The working site's invoices (every invoice without a working company). A job's target opens a
+ /// new service-report invoice of its completed work for the period; a keyword filters the list.
+ /// </summary>
  void Invoices(){
   var target=invoiceTarget;invoiceTarget=null;string keyword;
-  if(target!=null&&target.ContainsKey("company_id")){ActivateCompany(target["company_id"],target["site_id"]);NewInvoice();CompletedWorkInvoice(JsonHelper.D("details",JsonHelper.D("from",target["date_from"],"to",target["date_to"])),true);return;}
+  if(target!=null&&target.ContainsKey("company_id")){ActivateCompany(target["company_id"],target["site_id"]);NewInvoice();Inputs["notes"].Text="Service report "+target["date_from"]+" to "+target["date_to"];CompletedWorkInvoice(JsonHelper.D("details",JsonHelper.D("from",target["date_from"],"to",target["date_to"])),true);return;}
   target=target??new Dictionary<string,string>();target.TryGetValue("keyword",out keyword);keyword=(keyword??"").ToLowerInvariant();
   Title.Text="Invoices";if(keyword!="")Note("Showing invoices that mention \""+keyword+"\".");
   var grid=Grid(new[]{"Number","Date","Due","Total","Paid"},false,420);

@@ -35,7 +35,7 @@ public class CrmTests {
             h.Click("Save quote");
             var q = h.Rows("crm").Single(); Assert.Equal("quote", JsonHelper.S(q, "kind")); Assert.Equal("2027-02-01", JsonHelper.S(q, "validUntil")); Assert.Equal("EFT", JsonHelper.S(q, "paymentMethod")); Assert.Equal(45.5, JsonHelper.N(JsonHelper.Rows(JsonHelper.Get(q, "lines"))[1], "price"));
             Assert.Null(JsonHelper.Get(h.State["drafts"], key)); Assert.Equal("Customer CRM", h.Field<string>("Page"));
-            h.Form.RefreshState(); h.Call("EditCrmRecord", h.Rows("crm").Single());
+            Pick(h, r => (string)r.Cells[0].Value == "quote"); h.Click("Edit selected"); Assert.StartsWith("Edit quotation QT-", h.Field<Label>("Title").Text);
             Assert.Equal("Annual testing", h.Inputs["title"].Text); Assert.Equal("14 days", h.Inputs["terms"].Text); Assert.Equal(2, h.Field<DataGridView>("ActiveGrid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
             var pdf = h.Api.Download("/api/pdf", "&kind=quote&id=" + JsonHelper.S(q, "id")); Assert.Equal("%PDF-", Encoding.ASCII.GetString(pdf, 0, 5));
             Assert.Contains("To: accounts@harbourcafe.example", (string)h.Call("QuoteEmailContent", h.Rows("crm").Single(), pdf));

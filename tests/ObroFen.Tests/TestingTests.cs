@@ -26,7 +26,8 @@ public class TestingTests {
         using (var h = new Harness()) {
             h.Form.Navigate("Testing"); Fill(h, "Toaster", null);
             Assert.Contains("Result", Assert.Throws<Exception>(() => h.Click("Save  Ctrl+S")).Message);
-            h.Call("SetResult", "FAIL"); Assert.True(h.Inputs["failure"].Parent.Visible);
+            h.Call("SetResult", "FAIL"); Assert.True(h.Inputs["failure"].Parent.Visible); Assert.True(h.Inputs["failure"].Parent.Height >= h.Inputs["failure"].Height + 28);
+            Assert.Contains(Harness.All(h.Form).OfType<Button>(), b => b.Text == "Recall existing asset" && !b.IsDisposed);
             Assert.Contains("Failure / defect reason", Assert.Throws<Exception>(() => h.Click("Save  Ctrl+S")).Message);
             Assert.Throws<Exception>(() => h.Api.Action("test", JsonHelper.D("company_id", JsonHelper.S(h.State["workspace"], "company_id"), "site_id", JsonHelper.S(h.State["workspace"], "site_id"), "description", "X", "result", "FAIL", "date", "2026-01-01", "due", "2027-01-01")));
             h.Inputs["failure"].Text = "Cracked case"; h.Click("Save  Ctrl+S");
