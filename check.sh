@@ -14,10 +14,11 @@ out=$(mktemp -d)
 # The program's own QA, twice on one fresh data folder: result.txt appears only after a full pass.
 data=$(mktemp -d)
 for run in 1 2; do
-  OBROFEN_DATA="$data" xvfb-run -a -s "-screen 0 1600x1000x24" mono 001_IxleNex/bin/Release/net48/ObroFen.exe --self-test "$out/self-test-$run" >/dev/null 2>&1 || true
+  OBROFEN_DATA="$data" timeout 600 xvfb-run -a -s "-screen 0 1600x1000x24" mono 001_IxleNex/bin/Release/net48/ObroFen.exe --self-test "$out/self-test-$run" >/dev/null 2>&1 || true
   if [ ! -f "$out/self-test-$run/result.txt" ]; then echo "Self-test run $run failed:"; cat "$out/self-test-$run.error.txt" 2>/dev/null || echo "(no error file)"; exit 1; fi
   echo "Self-test run $run passed: $(cat "$out/self-test-$run/result.txt")"
 done
-xvfb-run -a -s "-screen 0 1600x1000x24" mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/ObroFen.Tests/bin/Release/net48/ObroFen.Tests.dll -noshadow -xml "$out/tests.xml" || status=$?
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+timeout 1500 xvfb-run -a -s "-screen 0 1600x1000x24" mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/ObroFen.Tests/bin/Release/net48/ObroFen.Tests.dll -noshadow -xml "$out/tests.xml" || status=$?
 python3 -c "import sys,xml.etree.ElementTree as E; a=E.parse(sys.argv[1]).getroot().find('assembly'); print(f\"{int(a.get('passed'))+2} passed, {int(a.get('failed'))+int(a.get('errors'))} failed\")" "$out/tests.xml"
 exit ${status:-0}

@@ -63,9 +63,11 @@ public class InvoiceTests {
             h.Call("NewInvoice"); h.Call("CompletedWorkInvoice", null, true);
             var source = JsonHelper.Get(h.Field<object>("ExtraDraft"), "billingSource"); Assert.Equal(5, ((object[])JsonHelper.Get(source, "test_ids")).Length);
             h.Call("SaveInvoice"); Assert.Equal(5, ((System.Collections.IEnumerable)JsonHelper.Get(JsonHelper.Get(JsonHelper.Get(h.Rows("invoices")[0], "details"), "billingSource"), "test_ids")).Cast<object>().Count());
-            int left = -1; h.Call("NewInvoice");
-            Harness.WithDialog(() => h.Call("CompletedWorkInvoice", null, true), f => { left = Harness.All(f).OfType<CheckedListBox>().Single().Items.Count; f.Close(); });
-            Assert.Equal(0, left);
+            var ws = h.State["workspace"]; var id = h.Api.Action("test", JsonHelper.D("company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "description", "Late item", "type", "Class I", "profile", "C", "result", "PASS", "date", DateTime.Today.ToString("yyyy-MM-dd"), "due", ""));
+            h.Form.RefreshState(); h.Call("NewInvoice"); h.Call("CompletedWorkInvoice", null, true);
+            var again = (object[])JsonHelper.Get(JsonHelper.Get(h.Field<object>("ExtraDraft"), "billingSource"), "test_ids");
+            var testId = JsonHelper.S(JsonHelper.Get(h.Rows("tests").Single(t => JsonHelper.S(JsonHelper.Get(t, "payload"), "asset_id") == Convert.ToString(id)), "payload"), "test_id");
+            Assert.Equal(new[] { testId }, again.Select(x => JsonHelper.Text(x)));
         }
     }
 
