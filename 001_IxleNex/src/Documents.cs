@@ -66,7 +66,6 @@ static class Documents {
 
     static string S(object o, string k) { return JsonHelper.S(o, k); }
     static string Money(decimal v) { return "$" + v.ToString("N2", CultureInfo.InvariantCulture); }
-    static decimal Dec(object v) { decimal d; return decimal.TryParse(JsonHelper.Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 0m; }
     static void Business(Doc doc, object b, string heading) {
         doc.Logo(S(b, "logo")); doc.Text(S(b, "trading") == "" ? S(b, "business") : S(b, "trading"), 16, true, 40, 330);
         if (S(b, "trading") != "" && S(b, "business") != "") doc.Text(S(b, "business"), 9, false, 40, 330);
@@ -78,9 +77,9 @@ static class Documents {
         doc.Field("Address", S(d, "address")); if (S(d, "abn") != "") doc.Field("ABN", S(d, "abn")); if (site != null) doc.Field("Site", S(site, "name") + (S(site, "address") == "" ? "" : " — " + S(site, "address")));
     }
     static void Lines(Doc doc, object lines, object gstValue, string totalCents) {
-        var rows = JsonHelper.Rows(lines); decimal sub = rows.Sum(l => Dec(JsonHelper.Get(l, "qty")) * Dec(JsonHelper.Get(l, "price"))); decimal gst = S(new Dictionary<string,object> { { "g", gstValue } }, "g") == "" ? 10m : Dec(gstValue);
-        doc.Table(new[] { "Description", "Qty", "Unit price", "Amount" }, new[] { 55d, 10, 17, 18 }, rows.Select(l => new[] { S(l, "description"), S(l, "qty"), Money(Dec(JsonHelper.Get(l, "price"))), Money(Dec(JsonHelper.Get(l, "qty")) * Dec(JsonHelper.Get(l, "price"))) }));
-        decimal total = totalCents == "" ? Math.Round(sub * (1 + gst / 100m), 2) : Dec(totalCents) / 100m;
+        var rows = JsonHelper.Rows(lines); decimal sub = rows.Sum(l => LocalApi.Dec(JsonHelper.Get(l, "qty")) * LocalApi.Dec(JsonHelper.Get(l, "price"))); decimal gst = JsonHelper.Text(gstValue) == "" ? 10m : LocalApi.Dec(gstValue);
+        doc.Table(new[] { "Description", "Qty", "Unit price", "Amount" }, new[] { 55d, 10, 17, 18 }, rows.Select(l => new[] { S(l, "description"), S(l, "qty"), Money(LocalApi.Dec(JsonHelper.Get(l, "price"))), Money(LocalApi.Dec(JsonHelper.Get(l, "qty")) * LocalApi.Dec(JsonHelper.Get(l, "price"))) }));
+        decimal total = totalCents == "" ? Math.Round(sub * (1 + gst / 100m), 2) : LocalApi.Dec(totalCents) / 100m;
         doc.Field("Subtotal", Money(sub)); doc.Field("GST " + gst.ToString("0.##", CultureInfo.InvariantCulture) + " %", Money(total - sub)); doc.Field("Total AUD", Money(total));
     }
 

@@ -36,7 +36,7 @@ public sealed class LocalApi : IDisposable {
         foreach (var t in Tables) d[t] = JsonHelper.Rows(JsonHelper.Get(d, t)).ToList();
         foreach (var o in Objects) d[o] = JsonHelper.Obj(JsonHelper.Get(d, o));
         if (!d.ContainsKey("business")) d["business"] = null;
-        if (!d.ContainsKey("printer") && JsonHelper.Get(d["printSession"], "printer") == null) ((Dictionary<string,object>)d["printSession"])["printer"] = "";
+        if (JsonHelper.Get(d["printSession"], "printer") == null) ((Dictionary<string,object>)d["printSession"])["printer"] = "";
         if (!(JsonHelper.Get(d, "fireConfig") is Dictionary<string,object>) || ((Dictionary<string,object>)d["fireConfig"]).Count == 0) d["fireConfig"] = DefaultFireConfig();
         if (JsonHelper.Rows(JsonHelper.Get(d, "profiles")).Count == 0) d["profiles"] = DefaultProfiles();
         d["seq"] = JsonHelper.Obj(JsonHelper.Get(d, "seq"));
@@ -74,9 +74,10 @@ public sealed class LocalApi : IDisposable {
     List<Dictionary<string,object>> T(string name) { return (List<Dictionary<string,object>>)db[name]; }
     Dictionary<string,object> O(string name) { return (Dictionary<string,object>)db[name]; }
     int NextId(string table) {
+        // The sequence is stored with the records; a store without one starts after the highest id present.
         var seq = O("seq"); int max = (int)JsonHelper.N(seq, table);
-        foreach (var t in Tables.Where(x => x == table || x == "archivedAssets" && table == "assets" || x == "archivedCompanies" && table == "companies")) foreach (var r in T(t)) max = Math.Max(max, (int)JsonHelper.N(r, "id"));
-        if (table == "tests") foreach (var a in T("assets").Concat(T("archivedAssets"))) foreach (var r in JsonHelper.Rows(JsonHelper.Get(a, "records"))) max = Math.Max(max, (int)JsonHelper.N(r, "test_id"));
+        if (!seq.ContainsKey(table)) foreach (var t in Tables.Where(x => x == table || x == "archivedAssets" && table == "assets" || x == "archivedCompanies" && table == "companies")) foreach (var r in T(t)) max = Math.Max(max, (int)JsonHelper.N(r, "id"));
+        if (!seq.ContainsKey(table) && table == "tests") foreach (var a in T("assets").Concat(T("archivedAssets"))) foreach (var r in JsonHelper.Rows(JsonHelper.Get(a, "records"))) max = Math.Max(max, (int)JsonHelper.N(r, "test_id"));
         seq[table] = max + 1; return max + 1;
     }
     static bool Truthy(object v) { var s = JsonHelper.Text(v).Trim().ToLowerInvariant(); return s == "true" || s == "1" || s == "yes" || s == "on"; }
@@ -258,16 +259,16 @@ public sealed class LocalApi : IDisposable {
         a["description"] = JsonHelper.S(p, "description").Trim(); a["location"] = JsonHelper.S(p, "location"); a["type"] = type; a["profile"] = fire ? "FIRE" : JsonHelper.S(p, "profile");
         var values = new Dictionary<string,object>(); foreach (var kv in p) if (kv.Key != "checklist" && kv.Key != "fire" && kv.Key != "id" && kv.Key != "company_id" && kv.Key != "site_id") values[kv.Key] = JsonHelper.Text(kv.Value);
         values["due"] = due;
-        var records = (List<object>)(a["records"] is List<object> ? a["records"] : (a["records"] = JsonHelper.Rows(a["records"]).Cast<object>().ToList()));
-        records.Add(JsonHelper.D("test_id", NextId("tests"), "date", date.ToString("yyyy-MM-dd"), "due", due, "result", result, "createdAt", DateTime.Now.ToString("s"), "operator", JsonHelper.S(db["business"], "operator"), "values", values, "checklist", JsonHelper.Get(p, "checklist") ?? new List<object>()));
+        ((List<object>)a["records"]).Add(JsonHelper.D("test_id", NextId("tests"), "date", date.ToString("yyyy-MM-dd"), "due", due, "result", result, "createdAt", DateTime.Now.ToString("s"), "operator", JsonHelper.S(db["business"], "operator"), "values", values, "checklist", JsonHelper.Get(p, "checklist") ?? new List<object>()));
         return a["id"];
     }
-    static int Cents(object details) {
+    /// <summary>An invoice total in whole cents, computed in decimal: lines × (1 + GST %, 10 when blank).</summary>
+    internal static int Cents(object details) {
         decimal gst = JsonHelper.Get(details, "gst") == null || JsonHelper.S(details, "gst") == "" ? 10m : Dec(JsonHelper.Get(details, "gst"));
         decimal sum = JsonHelper.Rows(JsonHelper.Get(details, "lines")).Sum(l => Dec(JsonHelper.Get(l, "qty")) * Dec(JsonHelper.Get(l, "price")));
         return (int)Math.Round(sum * (1 + gst / 100m) * 100m, MidpointRounding.AwayFromZero);
     }
-    static decimal Dec(object v) { decimal d; return v is decimal ? (decimal)v : v is int ? (int)v : decimal.TryParse(JsonHelper.Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 0m; }
+    internal static decimal Dec(object v) { decimal d; return v is decimal ? (decimal)v : v is int ? (int)v : decimal.TryParse(JsonHelper.Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 0m; }
     /// <summary>Creates or edits an invoice. An edit files the old version in invoiceRevisions first.</summary>
     object SaveInvoice(Dictionary<string,object> p) {
         var company = Find(T("companies"), JsonHelper.Get(p, "company_id")); if (company == null) throw new Exception("Choose the customer company.");
@@ -278,7 +279,7 @@ public sealed class LocalApi : IDisposable {
         if (number == "") number = inv != null ? JsonHelper.S(inv, "number") : NextNumber();
         if (T("invoices").Any(i => i != inv && JsonHelper.S(i, "number") == number)) throw new Exception("Invoice number " + number + " is already used.");
         if (inv != null) {
-            var revs = JsonHelper.Obj(JsonHelper.Get(O("invoiceRevisions"), JsonHelper.S(inv, "id"))); var list = JsonHelper.Rows(JsonHelper.Get(O("invoiceRevisions"), JsonHelper.S(inv, "id"))).Cast<object>().ToList();
+            var list = JsonHelper.Rows(JsonHelper.Get(O("invoiceRevisions"), JsonHelper.S(inv, "id"))).Cast<object>().ToList();
             list.Add(JsonHelper.D("revisedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), "number", inv["number"], "date", JsonHelper.Get(inv, "date"), "due", JsonHelper.Get(inv, "due"), "details", JsonHelper.Json.Serialize(JsonHelper.Get(inv, "details"))));
             O("invoiceRevisions")[JsonHelper.S(inv, "id")] = list;
         } else { inv = JsonHelper.D("id", NextId("invoices"), "paid", 0, "status", "issued", "createdAt", DateTime.Now.ToString("s")); T("invoices").Add(inv); }

@@ -49,12 +49,11 @@ public partial class MainForm : Form {
   if(invoice==null)company.SelectedIndexChanged+=(s,e)=>{var id=Value("company_id");if(Loading||id==WorkingCompany)return;SaveDraft();WorkingCompany=id;SelectedAsset=null;NewInvoice();};
   RestoreDraft();if(invoice==null)SelectChoice(company,WorkingCompany);Loading=false;FitLayout();UpdateWorkspaceHeader();
  }
- static decimal Money(object v){decimal d;return v is decimal?(decimal)v:decimal.TryParse(Convert.ToString(v,CultureInfo.InvariantCulture),NumberStyles.Float,CultureInfo.InvariantCulture,out d)?d:0m;}
  /// <summary>Saves the editor: lines from the grid, the total in whole cents computed in decimal.</summary>
  void SaveInvoice(){
-  var lines=GridValues(ActiveGrid).Select(r=>JsonHelper.D("description",JsonHelper.S(r,"description"),"qty",Money(JsonHelper.Get(r,"qty")),"price",Money(JsonHelper.Get(r,"price")))).ToList();decimal gst;
+  var lines=GridValues(ActiveGrid).Select(r=>JsonHelper.D("description",JsonHelper.S(r,"description"),"qty",LocalApi.Dec(JsonHelper.Get(r,"qty")),"price",LocalApi.Dec(JsonHelper.Get(r,"price")))).ToList();decimal gst;
   if(Value("company_id")=="")throw new Exception("Choose the customer company.");if(lines.Count==0)throw new Exception("Add at least one invoice line.");if(!decimal.TryParse(Value("gst"),NumberStyles.Float,CultureInfo.InvariantCulture,out gst)||gst<0)throw new Exception("GST % must be a number, such as 10.");
-  var total=(int)Math.Round(lines.Sum(l=>(decimal)l["qty"]*(decimal)l["price"])*(1+gst/100m)*100m,MidpointRounding.AwayFromZero);var extra=JsonHelper.Obj(ExtraDraft);var source=JsonHelper.Get(extra,"billingSource");
+  var total=LocalApi.Cents(JsonHelper.D("lines",lines,"gst",gst));var extra=JsonHelper.Obj(ExtraDraft);var source=JsonHelper.Get(extra,"billingSource");
   var id=Api.Action("invoice",JsonHelper.D("id",JsonHelper.Get(extra,"invoice_id"),"company_id",Value("company_id"),"number",Value("number"),"date",Value("date"),"due",Value("due"),"details",JsonHelper.D("site_id",JsonHelper.Get(extra,"invoice_id")==null?FileSite():JsonHelper.S(extra,"site_id"),"lines",lines,"gst",gst,"total",total,"notes",Value("notes"),"billingSource",source,"job_id",JsonHelper.Get(source,"job_id"))));
   Done("Invoice saved — AUD $"+(total/100m).ToString("F2"));Navigate("Invoices");
  }

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace IxleNex {
 public partial class MainForm : Form {
  /// <summary>The quote editor's grid lines, with qty and price as numbers.</summary>
- List<Dictionary<string,object>> Rows(){return GridValues(ActiveGrid).Select(r=>{r["qty"]=Money(r["qty"]);r["price"]=Money(r["price"]);return r;}).ToList();}
+ List<Dictionary<string,object>> Rows(){return GridValues(ActiveGrid).Select(r=>{r["qty"]=LocalApi.Dec(r["qty"]);r["price"]=LocalApi.Dec(r["price"]);return r;}).ToList();}
  string Cell(DataGridViewRow row,int index){return (Convert.ToString(row.Cells[index].Value)??"").Trim();}
  /// <summary>Reports a failed save and keeps the draft; in quiet mode the failure is rethrown for the self-test.</summary>
  void Failure(Exception ex){Status.Text="Not saved — "+ex.Message.Split('\n')[0]+" Your draft is kept.";SaveDraft();if(Quiet)System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();MessageBox.Show(this,ex.Message,"ObroFen — please check",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);}

@@ -11,11 +11,10 @@ public partial class MainForm : Form {
  /// <summary>
  /// Checks the starred fields, saves the test (the first save creates the asset), clears the draft so
  /// the tag can print, and reopens the page on the saved asset, or on a new one for Save &amp; next.
- /// A blank fire due date fills from the chosen interval or the type's months.
+ /// A blank fire due date is filled by the save from the chosen interval or the type's months.
  /// </summary>
  void SaveTest(bool next,bool fire){
-  if(fire&&Value("due").Trim()==""){DateTime d;int n;if(DateTime.TryParse(Value("date"),out d))Inputs["due"].Text=d.AddMonths(int.TryParse(Value("interval"),out n)?n:(int)JsonHelper.N(JsonHelper.Get(JsonHelper.Get(State,"fireConfig"),Value("type")),"months",12)).ToString("yyyy-MM-dd");}
-  var errors=new List<string>();if(Value("description").Trim()=="")errors.Add("Description");if(Value("result")=="")errors.Add("Result — choose PASS or FAIL");if(Value("date").Trim()=="")errors.Add("Test / service date");if(Value("due").Trim()=="")errors.Add("Next due date");
+  var errors=new List<string>();if(Value("description").Trim()=="")errors.Add("Description");if(Value("result")=="")errors.Add("Result — choose PASS or FAIL");if(Value("date").Trim()=="")errors.Add("Test / service date");if(!fire&&Value("due").Trim()=="")errors.Add("Next due date");
   if(Value("result")=="FAIL"&&Value("failure").Trim()=="")errors.Add(Inputs.ContainsKey("serviceLevel")||!fire?"Failure / defect reason":"Problem found");
   if(Inputs.ContainsKey("serviceLevel"))foreach(var f in new[]{new[]{"procedureReference","Site / procedure reference"},new[]{"serviceLevel","Service level / visit scope"},new[]{"serviceStatus","Service status"}})if(Value(f[0]).Trim()=="")errors.Add(f[1]);
   if(errors.Count>0)throw new Exception("Complete before saving:\n• "+string.Join("\n• ",errors));

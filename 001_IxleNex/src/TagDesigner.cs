@@ -234,12 +234,12 @@ public sealed class TagDesigner : Form {
         float requested=(float)JsonHelper.N(element,"size",9), low=0.1F, high=requested;
         FontStyle style=JsonHelper.S(element,"bold").Equals("true", StringComparison.OrdinalIgnoreCase)?FontStyle.Bold:FontStyle.Regular;
         using(var format=new StringFormat{FormatFlags=StringFormatFlags.NoWrap})
-            for(int i=0;i<14;i++){ float size=i==0?requested:(low+high)/2; using(Font f=new Font(JsonHelper.S(element,"font"),size,style,GraphicsUnit.Point)){ SizeF s=TextMeasure.Measure(g,text==""?"Ag":text,f,new SizeF(100000,100000),format); bool fits=s.Width<=rect.Width*0.97F && s.Height<=rect.Height*0.90F; if(i==0&&fits)return requested; if(fits)low=size;else high=size; } }
+            for(int i=0;i<14;i++){ float size=i==0?requested:(low+high)/2; using(Font f=new Font(JsonHelper.S(element,"font"),size,style,GraphicsUnit.Point)){ SizeF s=TextMeasure.Measure(g,text==""?"Ag":text,f,format); bool fits=s.Width<=rect.Width*0.97F && s.Height<=rect.Height*0.90F; if(i==0&&fits)return requested; if(fits)low=size;else high=size; } }
         return low;
     }
     internal static void VerifyTextFit() {
         if(StandardText(null, Defaults())!="Standard: AS/NZS 3760:2022" || StandardText(JsonHelper.D("profile","FIRE"),Defaults())!="" || StandardText(JsonHelper.D("profile","FIRE"),JsonHelper.D("fireStandard","AS 1851"))!="Standard: AS 1851") throw new Exception("Standard label selection failed");
-        using(Bitmap preview=new Bitmap(600,300)) { preview.SetResolution(300,300); using(Graphics graphics=Graphics.FromImage(preview)) { graphics.PageUnit=GraphicsUnit.Millimeter; var text=Element("text","DDDD-002",0,0,35,2,22,true); float size=FitTextSize(graphics,"DDDD-002",text,new RectangleF(0,0,35,2)); if(size>=22||size<=0.1F) throw new Exception("Tag text fit failed"); using(Font f=new Font("Segoe UI",size,FontStyle.Bold,GraphicsUnit.Point)) using(StringFormat format=new StringFormat{FormatFlags=StringFormatFlags.NoWrap}) { var measured=TextMeasure.Measure(graphics,"DDDD-002",f,new SizeF(100000,100000),format); if(measured.Height>2|| measured.Width>35) throw new Exception("Tag text still clips"); } } }
+        using(Bitmap preview=new Bitmap(600,300)) { preview.SetResolution(300,300); using(Graphics graphics=Graphics.FromImage(preview)) { graphics.PageUnit=GraphicsUnit.Millimeter; var text=Element("text","DDDD-002",0,0,35,2,22,true); float size=FitTextSize(graphics,"DDDD-002",text,new RectangleF(0,0,35,2)); if(size>=22||size<=0.1F) throw new Exception("Tag text fit failed"); using(Font f=new Font("Segoe UI",size,FontStyle.Bold,GraphicsUnit.Point)) using(StringFormat format=new StringFormat{FormatFlags=StringFormatFlags.NoWrap}) { var measured=TextMeasure.Measure(graphics,"DDDD-002",f,format); if(measured.Height>2|| measured.Width>35) throw new Exception("Tag text still clips"); } } }
     }
 
     /// <summary>

@@ -9,22 +9,8 @@ namespace IxleNex {
 /// </summary>
 static class TextMeasure {
     static readonly Bitmap Surface = new Bitmap(1, 1);
-    internal static SizeF Measure(Graphics g, string text, Font font, SizeF layout, StringFormat format) {
-        SizeF px; lock (Surface) using (var m = Graphics.FromImage(Surface)) { m.PageUnit = GraphicsUnit.Pixel; px = m.MeasureString(text, font, new SizeF(100000, 100000), format); }
-        float perPixel;
-        switch (g.PageUnit) {
-            case GraphicsUnit.Millimeter: perPixel = 25.4f / 96f; break;
-            case GraphicsUnit.Point: perPixel = 72f / 96f; break;
-            case GraphicsUnit.Inch: perPixel = 1f / 96f; break;
-            case GraphicsUnit.Document: perPixel = 300f / 96f; break;
-            case GraphicsUnit.Pixel: case GraphicsUnit.World: perPixel = g.DpiX / 96f; break;
-            default: perPixel = 1f; break;
-        }
-        if (g.PageUnit != GraphicsUnit.Pixel && g.PageUnit != GraphicsUnit.World && g.PageUnit != GraphicsUnit.Display) perPixel /= g.PageScale;
-        return new SizeF(px.Width * perPixel, px.Height * perPixel);
-    }
-    /// <summary>Draws text inside rect (clipped to it) like DrawString, at the font's point size.</summary>
-    internal static void Draw(Graphics g, string text, Font font, Brush brush, RectangleF rect, StringFormat format) {
+    /// <summary>Page units per point of the target Graphics.</summary>
+    static float PerPoint(Graphics g) {
         float perPoint;
         switch (g.PageUnit) {
             case GraphicsUnit.Millimeter: perPoint = 25.4f / 72f; break;
@@ -33,7 +19,16 @@ static class TextMeasure {
             case GraphicsUnit.Document: perPoint = 300f / 72f; break;
             default: perPoint = g.DpiY / 72f; break;
         }
-        if (g.PageUnit != GraphicsUnit.Pixel && g.PageUnit != GraphicsUnit.World && g.PageUnit != GraphicsUnit.Display) perPoint /= g.PageScale;
+        return g.PageUnit != GraphicsUnit.Pixel && g.PageUnit != GraphicsUnit.World && g.PageUnit != GraphicsUnit.Display ? perPoint / g.PageScale : perPoint;
+    }
+    internal static SizeF Measure(Graphics g, string text, Font font, StringFormat format) {
+        SizeF px; lock (Surface) using (var m = Graphics.FromImage(Surface)) { m.PageUnit = GraphicsUnit.Pixel; px = m.MeasureString(text, font, new SizeF(100000, 100000), format); }
+        float perPixel = PerPoint(g) * 72f / 96f;
+        return new SizeF(px.Width * perPixel, px.Height * perPixel);
+    }
+    /// <summary>Draws text inside rect (clipped to it) like DrawString, at the font's point size.</summary>
+    internal static void Draw(Graphics g, string text, Font font, Brush brush, RectangleF rect, StringFormat format) {
+        float perPoint = PerPoint(g);
         var clip = g.Clip;
         using (var path = new System.Drawing.Drawing2D.GraphicsPath()) {
             path.AddString(text ?? "", font.FontFamily, (int)font.Style, font.SizeInPoints * perPoint, rect, format);

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace ObroFen.Tests {
 public class JobsTests {
-    static Dictionary Job(Harness h) { return new Dictionary(h.Rows("jobs").OrderByDescending(j => JsonHelper.N(j, "id")).First()); }
-    sealed class Dictionary { public readonly System.Collections.Generic.Dictionary<string,object> Row; public Dictionary(System.Collections.Generic.Dictionary<string,object> r) { Row = r; } public string this[string k] { get { return JsonHelper.S(Row, k); } } public string Detail(string k) { return JsonHelper.S(JsonHelper.Get(Row, "details"), k); } }
+    static System.Collections.Generic.Dictionary<string,object> Job(Harness h) { return h.Rows("jobs").OrderByDescending(j => JsonHelper.N(j, "id")).First(); }
+    static string Detail(object job, string key) { return JsonHelper.S(JsonHelper.Get(job, "details"), key); }
     static object Approve(Harness h, string from, string to) { var ws = h.State["workspace"]; return h.Api.Action("/api/jobapprove", JsonHelper.D("id", "", "company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "date", to, "from", from, "to", to, "scope", "Test", "details", JsonHelper.D("emergency", "Sam", "approver", "Alex", "qualification", "Lic", "references", "AS/NZS 3760", "declaration", "OK"), "hazards", new object[0])); }
 
     [Fact] public void AFireJobDraftKeepsItsTemplateAndReopensWithItsValues() {
@@ -17,11 +17,11 @@ public class JobsTests {
             h.Form.Navigate("Job Completion"); h.Call("JobForm", null, "fire");
             Assert.StartsWith("Site contact Sam Lee 07 5555 0111", h.Inputs["emergency"].Text); Assert.Equal("AS 1851", h.Inputs["references"].Text); Assert.Equal("Alex Tester", h.Inputs["approver"].Text);
             h.Inputs["scope"].Text = "Six-monthly extinguisher service"; h.Click("Save JSA / draft");
-            var job = Job(h); Assert.Equal("fire", job.Detail("templateKind")); Assert.Equal("draft", job["status"]); Assert.Equal("Job Completion", h.Field<string>("Page"));
-            Assert.Equal(job.Detail("from"), JsonHelper.S(JsonHelper.Get(JsonHelper.Get(job.Row, "details"), "details"), "from")); Assert.Equal("Harbour Cafe Group", JsonHelper.S(JsonHelper.Get(JsonHelper.Get(job.Row, "details"), "company"), "name"));
+            var job = Job(h); Assert.Equal("fire", Detail(job, "templateKind")); Assert.Equal("draft", JsonHelper.S(job, "status")); Assert.Equal("Job Completion", h.Field<string>("Page"));
+            Assert.Equal(Detail(job, "from"), JsonHelper.S(JsonHelper.Get(JsonHelper.Get(job, "details"), "details"), "from")); Assert.Equal("Harbour Cafe Group", JsonHelper.S(JsonHelper.Get(JsonHelper.Get(job, "details"), "company"), "name"));
             var grid = Harness.All(h.Form).OfType<DataGridView>().Single(); grid.Rows[0].Selected = true; h.Click("Edit draft");
             Assert.Equal("Six-monthly extinguisher service", h.Inputs["scope"].Text); Assert.Equal(3, h.Field<DataGridView>("ActiveGrid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
-            foreach (var kind in new[] { "jsa", "certificate", "report" }) Assert.Equal("%PDF-", Encoding.ASCII.GetString(h.Api.Download("/api/pdf", "&kind=" + kind + "&id=" + job["id"]), 0, 5));
+            foreach (var kind in new[] { "jsa", "certificate", "report" }) Assert.Equal("%PDF-", Encoding.ASCII.GetString(h.Api.Download("/api/pdf", "&kind=" + kind + "&id=" + JsonHelper.S(job, "id")), 0, 5));
         }
     }
 
@@ -38,8 +38,8 @@ public class JobsTests {
         using (var h = new Harness()) {
             Assert.Contains("no saved results", Assert.Throws<Exception>(() => Approve(h, "2020-01-01", "2020-01-31")).Message);
             var today = DateTime.Today.ToString("yyyy-MM-dd"); var id = Approve(h, today, today); var job = Job(h);
-            Assert.Equal("approved", job["status"]);
-            Assert.Contains("Only draft certificates", Assert.Throws<Exception>(() => h.Api.Action("/api/job", JsonHelper.D("id", id, "site_id", job["site_id"]))).Message);
+            Assert.Equal("approved", JsonHelper.S(job, "status"));
+            Assert.Contains("Only draft certificates", Assert.Throws<Exception>(() => h.Api.Action("/api/job", JsonHelper.D("id", id, "site_id", JsonHelper.S(job, "site_id")))).Message);
             h.Form.RefreshState(); h.Form.Navigate("Job Completion"); var grid = Harness.All(h.Form).OfType<DataGridView>().Single(); grid.Rows[0].Selected = true;
             Assert.Contains("Only draft certificates", Assert.Throws<Exception>(() => h.Click("Edit draft")).Message);
         }
