@@ -123,7 +123,7 @@ static class Documents {
                     doc.Field("Responsible person", S(d, "approver")); doc.Field("Qualification / licence / authority", S(d, "qualification")); doc.Field("Applicable requirements / standards", S(d, "references"));
                     doc.Field("Exclusions / limitations", S(d, "exclusions")); doc.Field("Declaration", S(d, "declaration")); doc.Field("Template", S(d, "templateVersion") + (S(d, "templateReviewed") == "True" ? " · reviewed for this job" : " · review pending")); doc.Gap();
                     doc.Text("Latest saved result of each asset in the service period", 11, true);
-                    doc.Table(new[] { "Asset", "Description", "Type", "Test date", "Result", "Next due" }, new[] { 14d, 30, 20, 12, 10, 14 }, api.Results(JsonHelper.Get(j, "site_id"), S(d, "from"), S(d, "to"), "").Select(x => new[] { S(x.Item1, "number"), S(x.Item1, "description"), S(x.Item1, "type"), S(x.Item2, "date"), S(x.Item2, "result"), S(x.Item2, "due") }));
+                    doc.Table(new[] { "Asset", "Description", "Type", "Test date", "Result", "Next due" }, new[] { 14d, 30, 20, 12, 10, 14 }, api.Results(JsonHelper.Get(j, "site_id"), S(d, "from"), S(d, "to"), S(d, "templateKind")).Select(x => new[] { S(x.Item1, "number"), S(x.Item1, "description"), S(x.Item1, "type"), S(x.Item2, "date"), S(x.Item2, "result"), S(x.Item2, "due") }));
                     doc.Text("This document does not replace prescribed statutory forms.", 8);
                 }
                 return doc.Bytes();

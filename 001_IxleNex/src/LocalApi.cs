@@ -102,7 +102,7 @@ public sealed class LocalApi : IDisposable {
             s["archivedAssets"] = T("archivedAssets").Select(AssetOut).ToList();
             s["tests"] = T("assets").SelectMany(a => Records(a).Select(r => JsonHelper.D("payload", JsonHelper.D("test_id", JsonHelper.Get(r, "test_id"), "asset_id", JsonHelper.Get(a, "id"), "number", JsonHelper.Get(a, "number"), "description", JsonHelper.Get(a, "description"), "location", JsonHelper.Get(a, "location"), "test_method", IsFire(a) ? "fire" : "electrical", "test_date", JsonHelper.Get(r, "date"), "createdAt", JsonHelper.Get(r, "createdAt"), "inspections", 1, "result", JsonHelper.Get(r, "result"), "company_id", JsonHelper.Get(a, "company_id"), "site_id", JsonHelper.Get(a, "site_id"))))).ToList();
             foreach (var i in (List<Dictionary<string,object>>)s["invoices"]) i["site_id"] = JsonHelper.S(JsonHelper.Get(i, "details"), "site_id");
-            foreach (var q in (List<Dictionary<string,object>>)s["crm"]) { var c = Find(T("companies"), JsonHelper.Get(q, "company_id")); if (c != null) q["client"] = Copy(c); }
+            foreach (var q in (List<Dictionary<string,object>>)s["crm"]) { var c = Find(T("companies"), JsonHelper.Get(q, "company_id")); if (c != null) q["client"] = Copy(c); else if (Truthy(JsonHelper.Get(q, "enquiry"))) q["client"] = JsonHelper.D("name", JsonHelper.S(q, "contactName"), "details", JsonHelper.D("email", JsonHelper.S(q, "email"), "phone", JsonHelper.S(q, "phone"), "address", JsonHelper.S(q, "address"))); }
             foreach (var j in (List<Dictionary<string,object>>)s["jobs"]) JobOut(j);
             return s;
         }
@@ -144,7 +144,7 @@ public sealed class LocalApi : IDisposable {
             Live(); var v = Norm(value);
             switch (name) {
                 case "draft": { var key = JsonHelper.S(v, "key"); if (key == "") throw new Exception("A draft needs a key."); var d = JsonHelper.Get(v, "draft") as Dictionary<string,object>; if (d == null) O("drafts").Remove(key); else { d["savedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm"); O("drafts")[key] = d; } break; }
-                case "tagTemplate": { var n = JsonHelper.S(v, "name").Trim(); if (n == "") throw new Exception("Enter a name for the design."); if (JsonHelper.Get(v, "design") == null) O("tagTemplates").Remove(n); else O("tagTemplates")[n] = JsonHelper.Get(v, "design"); break; }
+                case "tagTemplate": { var n = JsonHelper.S(v, "name").Trim(); if (n == "") throw new Exception("Enter a name for the design."); if (JsonHelper.Get(v, "design") == null) O("tagTemplates").Remove(n); else { O("tagTemplates")[n] = JsonHelper.Get(v, "design"); db["tagDesign"] = JsonHelper.Obj(Copy(JsonHelper.Get(v, "design"))); } break; }
                 case "fireConfig": { var f = v as Dictionary<string,object>; if (f == null || f.Count == 0) throw new Exception("Keep at least one fire equipment type."); db[name] = f; break; }
                 case "workspace": case "printSession": case "tagDesign": db[name] = JsonHelper.Obj(v); break;
                 case "business": db[name] = v as Dictionary<string,object>; break;
@@ -360,7 +360,7 @@ public sealed class LocalApi : IDisposable {
         var site = Find(T("sites"), JsonHelper.Get(flat, "site_id")); if (site == null) throw new Exception("Select a modelled site.");
         string from = JsonHelper.S(flat, "from"), to = JsonHelper.S(flat, "to");
         if (approve) {
-            var results = LatestResults(site["id"], from, to, "");
+            var results = LatestResults(site["id"], from, to, JsonHelper.S(flat, "templateKind"));
             if (results.Count == 0) throw new Exception("Approval is blocked: there are no saved results for this site from " + from + " to " + to + ".");
             var failed = results.Where(x => JsonHelper.S(x.Item2, "result") == "FAIL").Select(x => JsonHelper.S(x.Item1, "number")).ToList();
             if (failed.Count > 0) throw new Exception("Approval is blocked: FAIL results in the period (" + string.Join(", ", failed) + "). Rectify and retest first.");

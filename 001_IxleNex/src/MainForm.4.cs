@@ -138,11 +138,11 @@ namespace IxleNex
             Body.Controls.SetChildIndex(companyMaintenance, Body.Controls.GetChildIndex(grid));
             companyMaintenance.Controls.Add(Button("Delete company", delegate
             {
-                if (WorkingCompany == "") throw new Exception("Choose a company first.");
-                if (MessageBox.Show(this, "Move this company and its records to Deleted companies? You can restore them later.", "Delete company", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+                var companyId = Value("company_id"); if (companyId == "") throw new Exception("Choose a company first.");
+                if (MessageBox.Show(this, "Move " + companyBox.Text + " and its records to Deleted companies? You can restore them later.", "Delete company", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
                 // After archiving, all per-company state is cleared so no draft or asset of the
                 // archived company stays selected.
-                Api.Action("archiveCompany", JsonHelper.D("id", WorkingCompany)); WorkingCompany = ""; SelectedAsset = null; DraftKey = ""; Modified = false; RefreshState(); Navigate("Companies");
+                Api.Action("archiveCompany", JsonHelper.D("id", companyId)); WorkingCompany = ""; SelectedAsset = null; DraftKey = ""; Modified = false; RefreshState(); Navigate("Companies");
             }));
             companyMaintenance.Controls.Add(Button("Deleted companies", DeletedCompanies));
             companyMaintenance.Controls.Add(Button("Delete selected asset", delegate { if (SelectedAsset == null) throw new Exception("Choose an asset first."); if (MessageBox.Show(this, "This asset can be restored later from Recycle Bin.", "Delete asset", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return; Api.Del(Id(SelectedAsset)); SelectedAsset = null; Modified=false;RefreshState(); }));

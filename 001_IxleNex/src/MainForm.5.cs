@@ -505,6 +505,9 @@ namespace IxleNex {
 
                         var test = JsonHelper.Obj(row["payload"]);
 
+                        // Only the tests of the invoice's company and file site are listed.
+                        if (!InFile(test)) continue;
+
                         var day = DateTime.TryParse(JsonHelper.S(test, "createdAt"), out var tested) ? tested.ToString("yyyy-MM-dd") : "";
 
                         if (day == "") day = JsonHelper.S(test, "test_date");

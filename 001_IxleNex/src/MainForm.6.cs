@@ -15,7 +15,9 @@ public partial class MainForm : Form {
   var controls=Body.Controls.Cast<Control>().ToArray();
   var split=new TableLayoutPanel{Tag="inspection-desk",Width=1200,Height=550,ColumnCount=2,RowCount=1,Margin=new Padding(0,8,0,0)};
   split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));split.RowStyles.Add(new RowStyle(SizeType.Percent,100));
-  var cols=new FlowLayoutPanel[2];
+  // The desk joins Body before the rows move into it: Mono never maps a row that is hidden while
+  // it moves between windows that are not yet shown, so FAIL's reason, polarity or RCD stayed blank.
+  var cols=new FlowLayoutPanel[2];Body.Controls.Add(split);
   // The inner margins leave a 12-pixel gap between the two columns.
   for(int i=0;i<2;i++){var col=new FlowLayoutPanel{Dock=DockStyle.Fill,BackColor=Color.White,Padding=new Padding(18),FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Margin=new Padding(i==0?0:6,0,i==0?6:0,0)};
     cols[i]=col;split.Controls.Add(col,i,0);col.Controls.Add(new Label{UseMnemonic=false,Text=i==0?"ASSET & TEST RESULT":"EQUIPMENT DETAILS & NOTES",AutoSize=true,Font=new Font("Segoe UI",12,FontStyle.Bold),ForeColor=Teal,Margin=new Padding(0,0,0,16)});
@@ -43,10 +45,9 @@ public partial class MainForm : Form {
     if(label!=null){label.Margin=Padding.Empty;label.Width=510;label.Height=28;label.Font=new Font("Segoe UI",10,FontStyle.Bold);label.ForeColor=Color.FromArgb(71,85,105);}
     // The extra 44 pixels leave room for the 28-pixel label above the editor.
     if(editor!=null){editor.Margin=new Padding(0,2,0,0);editor.Width=510;fieldProperties.Height=editor.Height+44;}
-    cols[asset.Contains(key)?0:1].Controls.Add(fieldProperties);var shown=fieldProperties;shown.VisibleChanged+=delegate{if(shown.Visible)FitRow(shown);};
+    cols[asset.Contains(key)?0:1].Controls.Add(fieldProperties);
    } else if(control is DataGridView || (fieldProperties != null && fieldProperties.Controls.Cast<Control>().OfType<Button>().Any(b=>b.Text=="More details"||b.Text=="Change company / site"))){control.Width=520;cols[1].Controls.Add(control);}
    else control.Dispose();}
-  Body.Controls.Add(split);
   var pass=Button("PASS  Ctrl+R",()=>SetResult("PASS"));pass.BackColor=Color.FromArgb(209,250,229);Actions.Controls.Add(pass);
   // Focus the failure field so the reason can be typed straight away.
   var fail=Button("FAIL  Ctrl+D",()=>{SetResult("FAIL");if(Inputs.ContainsKey("failure"))Inputs["failure"].Focus();});fail.BackColor=Color.FromArgb(254,226,226);Actions.Controls.Add(fail);

@@ -51,9 +51,9 @@ public partial class MainForm : Form {
  void RestoreBackup(){using(var open=new OpenFileDialog{Title="Restore an ObroFen backup",Filter="ObroFen backup|*.json;*.sqlite|All files|*.*"}){if(open.ShowDialog(this)!=DialogResult.OK)return;if(MessageBox.Show(this,"Replace every current record with this backup? Changes made since the backup are lost.","Restore backup",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;SaveDraft();Api.Restore(open.FileName);WorkingCompany="";SelectedAsset=null;DraftKey="";Modified=false;RefreshState();Navigate("Companies");Status.Text="Backup restored.";}}
  /// <summary>
  /// Sizes an inspection-desk field row to its stacked label and editor, whether or not it is shown
- /// yet; a row shown later (FAIL's reason, polarity, RCD) is laid out again and repainted.
+ /// yet.
  /// </summary>
- void FitRow(FlowLayoutPanel p){p.Height=Math.Max(40,p.Padding.Vertical+p.Controls.Cast<Control>().Sum(c=>c.Height+c.Margin.Vertical)+6);if(p.Visible){p.PerformLayout();if(p.Parent!=null)p.Parent.PerformLayout();p.Invalidate(true);}}
+ void FitRow(FlowLayoutPanel p){p.Height=Math.Max(40,p.Padding.Vertical+p.Controls.Cast<Control>().Sum(c=>c.Height+c.Margin.Vertical)+6);}
  /// <summary>The value, or the record's details value, or an em dash when both are empty.</summary>
  string Blank(object record,string key){var v=JsonHelper.S(record,key);if(v.Trim()=="")v=JsonHelper.S(JsonHelper.Get(record,"details"),key);return v.Trim()==""?"—":v;}
  string Ddmm(string iso){DateTime d;if(iso=="")return "";return DateTime.TryParseExact(iso,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out d)?d.ToString("dd/MM/yy"):iso;}

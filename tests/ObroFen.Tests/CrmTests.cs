@@ -57,6 +57,7 @@ public class CrmTests {
             h.Call("NewEnquiry"); h.Inputs["contactName"].Text = "Bay Bakery"; h.Inputs["email"].Text = "orders@bay.example"; h.Inputs["siteName"].Text = "Bay St shop";
             var g = h.Field<DataGridView>("ActiveGrid"); g.Rows.Add("Test and tag", 10, 6); h.Click("Save quote");
             var q = h.Rows("crm").Single(); Assert.Equal("True", JsonHelper.S(q, "enquiry")); Assert.Equal("", JsonHelper.S(q, "company_id"));
+            Assert.Contains("To: orders@bay.example", (string)h.Call("QuoteEmailContent", q, new byte[1]));
             Pick(h, r => (string)r.Cells[1].Value == "Bay Bakery"); h.Click("Accept / create invoice");
             var company = h.Rows("companies").Single(c => JsonHelper.S(c, "name") == "Bay Bakery"); Assert.Equal("orders@bay.example", JsonHelper.S(JsonHelper.Get(company, "details"), "email"));
             var site = h.Rows("sites").Single(s => JsonHelper.S(s, "company_id") == JsonHelper.S(company, "id")); Assert.Equal("Bay St shop", JsonHelper.S(site, "name"));

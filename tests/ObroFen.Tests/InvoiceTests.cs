@@ -60,7 +60,8 @@ public class InvoiceTests {
 
     [Fact] public void BilledTestsAreLeftOutOfTheNextCompletedWorkList() {
         using (var h = new Harness()) {
-            h.Call("NewInvoice"); h.Call("CompletedWorkInvoice", null, true);
+            foreach (var s in h.Rows("sites").Skip(1)) h.Api.Action("test", JsonHelper.D("company_id", JsonHelper.S(s, "company_id"), "site_id", JsonHelper.S(s, "id"), "description", "Other file", "type", "Class I", "profile", "C", "result", "PASS", "date", DateTime.Today.ToString("yyyy-MM-dd"), "due", ""));
+            h.Form.RefreshState(); h.Call("NewInvoice"); h.Call("CompletedWorkInvoice", null, true);
             var source = JsonHelper.Get(h.Field<object>("ExtraDraft"), "billingSource"); Assert.Equal(5, ((object[])JsonHelper.Get(source, "test_ids")).Length);
             h.Call("SaveInvoice"); Assert.Equal(5, ((System.Collections.IEnumerable)JsonHelper.Get(JsonHelper.Get(JsonHelper.Get(h.Rows("invoices")[0], "details"), "billingSource"), "test_ids")).Cast<object>().Count());
             var ws = h.State["workspace"]; var id = h.Api.Action("test", JsonHelper.D("company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "description", "Late item", "type", "Class I", "profile", "C", "result", "PASS", "date", DateTime.Today.ToString("yyyy-MM-dd"), "due", ""));

@@ -10,7 +10,7 @@ namespace ObroFen.Tests {
 public class JobsTests {
     static System.Collections.Generic.Dictionary<string,object> Job(Harness h) { return h.Rows("jobs").OrderByDescending(j => JsonHelper.N(j, "id")).First(); }
     static string Detail(object job, string key) { return JsonHelper.S(JsonHelper.Get(job, "details"), key); }
-    static object Approve(Harness h, string from, string to) { var ws = h.State["workspace"]; return h.Api.Action("/api/jobapprove", JsonHelper.D("id", "", "company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "date", to, "from", from, "to", to, "scope", "Test", "details", JsonHelper.D("emergency", "Sam", "approver", "Alex", "qualification", "Lic", "references", "AS/NZS 3760", "declaration", "OK"), "hazards", new object[0])); }
+    static object Approve(Harness h, string from, string to, string kind = "") { var ws = h.State["workspace"]; return h.Api.Action("/api/jobapprove", JsonHelper.D("id", "", "company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "date", to, "from", from, "to", to, "scope", "Test", "details", JsonHelper.D("emergency", "Sam", "approver", "Alex", "qualification", "Lic", "references", "AS/NZS 3760", "declaration", "OK"), "hazards", new object[0], "templateKind", kind)); }
 
     [Fact] public void AFireJobDraftKeepsItsTemplateAndReopensWithItsValues() {
         using (var h = new Harness()) {
@@ -42,6 +42,9 @@ public class JobsTests {
             Assert.Contains("Only draft certificates", Assert.Throws<Exception>(() => h.Api.Action("/api/job", JsonHelper.D("id", id, "site_id", JsonHelper.S(job, "site_id")))).Message);
             h.Form.RefreshState(); h.Form.Navigate("Job Completion"); var grid = Harness.All(h.Form).OfType<DataGridView>().Single(); grid.Rows[0].Selected = true;
             Assert.Contains("Only draft certificates", Assert.Throws<Exception>(() => h.Click("Edit draft")).Message);
+            h.Click("Create revised draft"); var revision = Job(h);
+            Assert.Equal("draft", JsonHelper.S(revision, "status")); Assert.Equal("Revision of " + JsonHelper.S(job, "number") + " — Test", Detail(revision, "scope")); Assert.Equal(Detail(job, "from"), Detail(revision, "from")); Assert.Equal("Alex", Detail(revision, "approver"));
+            Assert.Equal("approved", JsonHelper.S(h.Rows("jobs").Single(j => JsonHelper.S(j, "id") == JsonHelper.S(job, "id")), "status"));
         }
     }
 
@@ -59,7 +62,7 @@ public class JobsTests {
         using (var h = new Harness()) {
             var ws = h.State["workspace"]; var kettle = h.Rows("assets")[0]; var today = DateTime.Today.ToString("yyyy-MM-dd");
             Func<string, object> retest = r => h.Api.Action("test", JsonHelper.D("id", JsonHelper.Get(kettle, "id"), "company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "description", "Kettle", "type", "Class I", "profile", "D", "result", r, "failure", "Live to earth", "date", today, "due", ""));
-            retest("FAIL"); Assert.Contains("FAIL results", Assert.Throws<Exception>(() => Approve(h, today, today)).Message);
+            retest("FAIL"); Assert.Contains("FAIL results", Assert.Throws<Exception>(() => Approve(h, today, today)).Message); Approve(h, today, today, "fire");
             retest("PASS"); Approve(h, today, today);
             var latest = h.Api.Results(JsonHelper.S(ws, "site_id"), today, today, "").Single(x => JsonHelper.S(x.Item1, "id") == JsonHelper.S(kettle, "id"));
             Assert.Equal("PASS", JsonHelper.S(latest.Item2, "result"));

@@ -9,7 +9,7 @@ public class TagsTests {
     [Fact] public void TagPageShowsTheDesignThePrinterAndTheSavedDesigns() {
         using (var h = new Harness()) {
             var design = TagDesigner.Defaults(); design["width"] = 62; design["copies"] = 2; design["rotation"] = 90;
-            h.Api.Setting("tagDesign", design); h.Api.Setting("tagTemplate", JsonHelper.D("name", "Zebra 62", "design", design)); h.Api.Setting("printSession", JsonHelper.D("printer", "Label-Printer"));
+            h.Api.Setting("tagTemplate", JsonHelper.D("name", "Zebra 62", "design", design)); h.Api.Setting("printSession", JsonHelper.D("printer", "Label-Printer"));
             h.Form.RefreshState(); h.Form.Navigate("Tag Designer");
             var text = string.Join("\n", Harness.All(h.Form).OfType<Label>().Select(l => l.Text));
             Assert.Contains("62 × 30 mm · 2 copies · rotation 90°", text); Assert.Contains("Session printer: Label-Printer", text); Assert.Contains("Zebra 62", text);
