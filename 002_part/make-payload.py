@@ -1,8 +1,7 @@
 #!/usr/bin/env python3
 """Builds Setup's embedded payload.zip from ObroFen's build output: ObroFen.exe with its DLLs and
 .config, Register-Install.ps1, runtime/node.exe (the Node.js runtime of this machine) and
-payload-hashes.json (relative path -> SHA-256 hex of every other file). File entries only: Setup
-cannot extract a folder entry."""
+payload-hashes.json (relative path -> SHA-256 hex of every other file). File entries only."""
 import hashlib, json, os, shutil, sys, zipfile
 
 source, target = sys.argv[1], sys.argv[2]

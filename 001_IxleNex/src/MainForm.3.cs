@@ -35,7 +35,7 @@ namespace IxleNex {
                     site.Items.AddRange(JsonHelper.Rows(JsonHelper.Get(State,"sites")).Where(r=>c!=null && JsonHelper.S(r,"company_id")==c.Id && Active(r)).Select(r=>new Choice(JsonHelper.S(r,"id"),JsonHelper.S(r,"name"))).Cast<object>().ToArray());
                     site.SelectedIndex = site.Items.Count>0?0:-1;
                 };
-                var p = JsonHelper.D(new object[0]);
+                var p = JsonHelper.Obj(JsonHelper.Get(State,"workspace"));
                 panel.Controls.Add(new Label { Text="Printer — installed Windows drivers", AutoSize=true });
                 var printer = new ComboBox { Width=650, DropDownStyle=ComboBoxStyle.DropDownList };
                 // Index 0 is the offline entry. Everywhere below, SelectedIndex > 0 means a real
@@ -134,11 +134,10 @@ namespace IxleNex {
             Actions.Controls.Add(Button("Invoice completed work", () => {
                 var j=current(); if (j==null) throw new Exception("Select a job.");
                 bool verified=false;
-                // Passes if any approved job on file for the same company and site has its
-                // document date inside its own service period. DateTime.Parse throws on a missing
-                // or malformed date. Because && short-circuits, only approved rows for this
-                // company and site get parsed.
-                foreach (var r in JsonHelper.Rows(JsonHelper.Get(State,"jobs"))) verified = verified || InFile(r) && JsonHelper.S(r,"status")=="approved" && JsonHelper.S(r,"company_id")==JsonHelper.S(j,"company_id") && JsonHelper.S(r,"site_id")==JsonHelper.S(j,"site_id")
+                // Passes only if the selected job is on file, approved and has its document date
+                // inside its own service period. DateTime.Parse throws on a missing or malformed
+                // date. Because && short-circuits, only the selected job, once approved, gets parsed.
+                foreach (var r in JsonHelper.Rows(JsonHelper.Get(State,"jobs"))) verified = verified || InFile(r) && JsonHelper.S(r,"id")==JsonHelper.S(j,"id") && JsonHelper.S(r,"status")=="approved" && JsonHelper.S(r,"company_id")==JsonHelper.S(j,"company_id") && JsonHelper.S(r,"site_id")==JsonHelper.S(j,"site_id")
                     && DateTime.Parse(JsonHelper.S(r,"date"))>=DateTime.Parse(JsonHelper.S(JsonHelper.Get(r,"details"),"from")) && DateTime.Parse(JsonHelper.S(r,"date"))<=DateTime.Parse(JsonHelper.S(JsonHelper.Get(r,"details"),"to"));
                 if (!verified) throw new Exception("Approve this job completion before invoicing.");
                 // Prefills the invoice page with this job's company, site and service period.

@@ -41,7 +41,7 @@ namespace IxleNex {
 
             row.Controls.Add(Button("New company", () => CompanyDialog(null)));
 
-            var toggle = Button("Manage / delete ▾", () => { });
+            var toggle = Button(expanded ? "Manage / delete ▾" : "Manage / delete ▸", () => { });
 
 
 
@@ -263,7 +263,7 @@ namespace IxleNex {
 
                 }
 
-                count.Text = currentRows.Count + " assets / " + (pageIndex + 1) + " pages of up to 100"; filling = false;
+                count.Text = currentRows.Count + " assets / page " + (pageIndex + 1) + " of " + Math.Max(1, (currentRows.Count + 99) / 100) + " pages of up to 100"; filling = false;
 
                 show.Invoke();
 

@@ -53,7 +53,7 @@ namespace IxleNex {
             var site=JsonHelper.Rows(JsonHelper.Get(st,"sites")).First();
             api.Setting("workspace", JsonHelper.D("company_id", JsonHelper.Get(site,"company_id"), "site_id", JsonHelper.Get(site,"id"), "profile","C", "location","QA", "type","Class I"));
             TagDesigner.VerifyTextFit();
-            string folder=args.Length>1?args[1]:Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"desktop-qa"); Directory.CreateDirectory(folder);
+            string folder=args.Length>1?args[1]:Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"desktop-qa"); Directory.CreateDirectory(folder); File.Delete(Path.Combine(folder,"result.txt"));
             using(var form=new MainForm(api,true)) {
                 // Off-screen placement keeps the window invisible; DoEvents lets it lay out and
                 // paint before each capture.

@@ -218,7 +218,7 @@ public sealed class TagDesigner : Form {
     /// Renders at 300 dpi. Example: 50 × 30 mm gives 591 × 355 px, since 50/25.4*300 = 590.55
     /// rounds up. PageUnit in millimetres lets Draw work in design units.
     /// </summary>
-    internal Bitmap RenderPreview() { Dictionary<string,object> d=ReadDesign(); int pw=(int)Math.Ceiling(JsonHelper.N(d,"width")/25.4*300),ph=(int)Math.Ceiling(JsonHelper.N(d,"height")/25.4*300); var bmp=new Bitmap(pw,ph); bmp.SetResolution(300,300); using(Graphics g=Graphics.FromImage(bmp)) { g.Clear(Color.White); g.PageUnit=GraphicsUnit.Millimeter; Draw(g,d); } return bmp; }
+    internal Bitmap RenderPreview() { Dictionary<string,object> d=ReadDesign(); int pw=(int)Math.Ceiling(JsonHelper.N(d,"width")/25.4*300),ph=(int)Math.Ceiling(JsonHelper.N(d,"height")/25.4*300); var bmp=new Bitmap(pw,ph); try { bmp.SetResolution(300,300); using(Graphics g=Graphics.FromImage(bmp)) { g.Clear(Color.White); g.PageUnit=GraphicsUnit.Millimeter; Draw(g,d); } } catch { bmp.Dispose(); throw; } return bmp; }
     /// <summary>
     /// The new image goes in before the old one is disposed, so the box never shows a disposed
     /// image.

@@ -16,7 +16,7 @@ public static class Setup
         // Test mode needs exactly two arguments; it skips both dialogs and the registration script
         // and writes errors to standard error.
         bool testMode = args.Length == 2 && args[0] == "--test-root";
-        string target = testMode ? Path.GetFullPath(args[1]) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ObroFen");
+        string target = testMode ? Path.GetFullPath(args[1]).TrimEnd(Path.DirectorySeparatorChar) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ObroFen");
         // The stage sits beside the target so that Directory.Move stays on one volume, which it
         // requires.
         string stage = target + ".stage-" + Guid.NewGuid().ToString("N");
@@ -41,6 +41,8 @@ public static class Setup
                     // the stage path from passing the check.
                     if (!full.StartsWith(stage + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid installer path.");
                     Directory.CreateDirectory(Path.GetDirectoryName(full));
+                    // A folder entry (a name ending in a separator) needs only its folder.
+                    if (entry.Name.Length == 0) continue;
                     using (Stream input = entry.Open()) using (FileStream output = File.Create(full)) input.CopyTo(output);
                 }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -84,6 +86,8 @@ public static class Setup
         }
         catch (Exception ex)
         {
+            // A failed run leaves no extracted stage beside the install folder.
+            try { if (Directory.Exists(stage)) Directory.Delete(stage, true); } catch { }
             if (testMode) Console.Error.WriteLine(ex);
             else MessageBox.Show("Setup could not finish. Close ObroFen and try again.\n\n" + ex.Message, "ObroFen Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;

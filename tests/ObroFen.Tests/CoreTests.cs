@@ -45,7 +45,7 @@ public class CoreTests {
             var company = JsonHelper.Get(h.Rows("companies")[0], "id"); int assets = h.Rows("assets").Count;
             h.Set("WorkingCompany", JsonHelper.S(h.Rows("companies")[1], "id")); h.Form.Navigate("Companies");
             var box = (ComboBox)h.Inputs["company_id"]; box.SelectedIndex = box.Items.Cast<Choice>().ToList().FindIndex(c => c.Id == Convert.ToString(company));
-            h.Click("Manage / delete ▾"); Harness.WithDialog(() => h.Click("Delete company"), f => Harness.All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+            h.Click("Manage / delete ▸"); Harness.WithDialog(() => h.Click("Delete company"), f => Harness.All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
             Assert.DoesNotContain(h.Rows("sites"), s => JsonHelper.S(s, "company_id") == Convert.ToString(company));
             Assert.Empty(h.Rows("assets"));
             h.Form.RefreshState(); h.Call("DeletedCompanies");

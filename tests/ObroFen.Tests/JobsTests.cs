@@ -50,8 +50,9 @@ public class JobsTests {
 
     [Fact] public void AnApprovedJobInvoicesItsCompletedWorkAndListsItsInvoices() {
         using (var h = new Harness()) {
-            var today = DateTime.Today.ToString("yyyy-MM-dd"); Approve(h, today, today); h.Form.RefreshState(); h.Form.Navigate("Job Completion");
-            var grid = Harness.All(h.Form).OfType<DataGridView>().Single(); grid.Rows[0].Selected = true; h.Click("Invoice completed work");
+            var today = DateTime.Today.ToString("yyyy-MM-dd"); Approve(h, today, today); h.Api.Action("/api/job", JsonHelper.D("site_id", JsonHelper.S(h.State["workspace"], "site_id"), "date", today, "from", today, "to", today, "scope", "Not approved")); h.Form.RefreshState(); h.Form.Navigate("Job Completion");
+            Harness.All(h.Form).OfType<DataGridView>().Single().Rows[1].Selected = true; Assert.Contains("Approve this job completion", Assert.Throws<Exception>(() => h.Click("Invoice completed work")).Message);
+            h.Form.Navigate("Job Completion"); var grid = Harness.All(h.Form).OfType<DataGridView>().Single(); grid.Rows[0].Selected = true; h.Click("Invoice completed work");
             Assert.Equal("Service report " + today + " to " + today, h.Inputs["notes"].Text); Assert.Equal(2, h.Field<DataGridView>("ActiveGrid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
             h.Click("Save invoice  Ctrl+S"); h.Form.Navigate("Job Completion"); Harness.All(h.Form).OfType<DataGridView>().Single().Rows[0].Selected = true; h.Click("Job invoices");
             Assert.Equal(1, Harness.All(h.Form).OfType<DataGridView>().Single().Rows.Count);

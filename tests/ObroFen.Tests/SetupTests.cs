@@ -40,6 +40,7 @@ public class SetupTests : IDisposable {
     [Fact] public void APayloadFileThatDoesNotMatchItsHashIsRefused() {
         var zip = Path.Combine(dir, "payload.zip");
         using (var z = ZipFile.Open(zip, ZipArchiveMode.Create)) {
+            z.CreateEntry("runtime/"); // a folder entry, as archive tools write them
             foreach (var name in new[] { "ObroFen.exe", "runtime/node.exe" }) using (var w = new StreamWriter(z.CreateEntry(name).Open())) w.Write("tampered " + name);
             using (var w = new StreamWriter(z.CreateEntry("payload-hashes.json").Open())) w.Write("{\"ObroFen.exe\":\"" + new string('0', 64) + "\",\"runtime/node.exe\":\"" + new string('0', 64) + "\"}");
         }

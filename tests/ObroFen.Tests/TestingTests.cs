@@ -51,7 +51,8 @@ public class TestingTests {
     [Fact] public void DetailedFireServiceKeepsTheChecklistUnderFireDetails() {
         using (var h = new Harness()) {
             h.Set("DetailedFire", true); h.Form.Navigate("Fire Safety"); Fill(h, "Hose reel 1", "PASS");
-            var type = (ComboBox)h.Inputs["type"]; type.SelectedIndex = type.Items.Cast<Choice>().ToList().FindIndex(c => c.Id == "Fire hose reel");
+            var type = (ComboBox)h.Inputs["type"]; type.SelectedIndex = type.Items.Cast<Choice>().ToList().FindIndex(c => c.Id == "Fire blanket"); type.SelectedIndex = type.Items.Cast<Choice>().ToList().FindIndex(c => c.Id == "Fire hose reel");
+            Assert.Equal(new[] { "Procedure: " + JsonHelper.S(JsonHelper.Get(h.State["fireConfig"], "Fire hose reel"), "procedure") }, Harness.All(h.Form).OfType<Label>().Where(l => l.Text.StartsWith("Procedure: ")).Select(l => l.Text));
             Assert.Contains("Service level", Assert.Throws<Exception>(() => h.Click("Save  Ctrl+S")).Message);
             h.Inputs["procedureReference"].Text = "AS 1851 s9"; h.Inputs["serviceLevel"].Text = "Six-monthly"; ((ComboBox)h.Inputs["serviceStatus"]).SelectedIndex = 0;
             var grid = Harness.All(h.Form).OfType<DataGridView>().First(); grid.Rows[0].Cells[1].Value = "PASS";
