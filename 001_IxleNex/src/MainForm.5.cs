@@ -263,7 +263,7 @@ namespace IxleNex {
 
                 }
 
-                count.Text = currentRows.Count + " assets / page " + (pageIndex + 1) + " of " + Math.Max(1, (currentRows.Count + 99) / 100) + " pages of up to 100"; filling = false;
+                count.Text = currentRows.Count + " assets / page " + (pageIndex + 1) + " of " + ((currentRows.Count - 1) / 100 + 1) + " pages of up to 100"; filling = false;
 
                 show.Invoke();
 
