@@ -7,14 +7,14 @@ need=""
 for p in mono-devel libmono-system-windows-forms4.0-cil libmono-system-web-extensions4.0-cil libgdiplus xvfb xauth fonts-dejavu-core libcups2; do dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"; done
 command -v node >/dev/null 2>&1 || need="$need nodejs"
 if [ -n "$need" ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null; fi
-dotnet build -nologo -v q -c Release 001_IxleNex/ObroFen.csproj
-dotnet build -nologo -v q -c Release 002_part/Setup.csproj
+dotnet build -nologo -v q -c Release IxleNex/ObroFen.csproj
+dotnet build -nologo -v q -c Release Setup/Setup.csproj
 dotnet build -nologo -v q -c Release tests/ObroFen.Tests/ObroFen.Tests.csproj
 out=$(mktemp -d)
 # The program's own QA, twice on one fresh data folder: result.txt appears only after a full pass.
 data=$(mktemp -d)
 for run in 1 2; do
-  OBROFEN_DATA="$data" timeout 600 xvfb-run -a -s "-screen 0 1600x1000x24" mono 001_IxleNex/bin/Release/net48/ObroFen.exe --self-test "$out/self-test-$run" >/dev/null 2>&1 || true
+  OBROFEN_DATA="$data" timeout 600 xvfb-run -a -s "-screen 0 1600x1000x24" mono IxleNex/bin/Release/net48/ObroFen.exe --self-test "$out/self-test-$run" >/dev/null 2>&1 || true
   if [ ! -f "$out/self-test-$run/result.txt" ]; then echo "Self-test run $run failed:"; cat "$out/self-test-$run.error.txt" 2>/dev/null || echo "(no error file)"; exit 1; fi
   echo "Self-test run $run passed: $(cat "$out/self-test-$run/result.txt")"
 done

@@ -10,7 +10,7 @@ namespace ObroFen.Tests {
 /// <summary>Runs the built Setup.exe in its unattended mode against temporary folders.</summary>
 public class SetupTests : IDisposable {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-    static readonly string SetupExe = Path.Combine(Root, "002_part/bin/Release/net48/Setup.exe");
+    static readonly string SetupExe = Path.Combine(Root, "Setup/bin/Release/net48/Setup.exe");
     readonly string dir = Path.Combine(Path.GetTempPath(), "obrofen-setup-" + Guid.NewGuid().ToString("N"));
     string Target { get { return Path.Combine(dir, "ObroFen"); } }
     public SetupTests() { Directory.CreateDirectory(dir); }
@@ -45,7 +45,7 @@ public class SetupTests : IDisposable {
             using (var w = new StreamWriter(z.CreateEntry("payload-hashes.json").Open())) w.Write("{\"ObroFen.exe\":\"" + new string('0', 64) + "\",\"runtime/node.exe\":\"" + new string('0', 64) + "\"}");
         }
         var exe = Path.Combine(dir, "TamperedSetup.exe");
-        using (var mcs = Process.Start(new ProcessStartInfo("mcs", "-nologo -out:\"" + exe + "\" -r:System.Windows.Forms -r:System.Web.Extensions -r:System.IO.Compression -resource:\"" + zip + "\",payload.zip \"" + Path.Combine(Root, "002_part/src/Setup.cs") + "\"") { UseShellExecute = false })) { mcs.WaitForExit(); Assert.Equal(0, mcs.ExitCode); }
+        using (var mcs = Process.Start(new ProcessStartInfo("mcs", "-nologo -out:\"" + exe + "\" -r:System.Windows.Forms -r:System.Web.Extensions -r:System.IO.Compression -resource:\"" + zip + "\",payload.zip \"" + Path.Combine(Root, "Setup/src/Setup.cs") + "\"") { UseShellExecute = false })) { mcs.WaitForExit(); Assert.Equal(0, mcs.ExitCode); }
         string error; Assert.Equal(1, Run(exe, Target, out error));
         Assert.Contains("Installer integrity check failed: ObroFen.exe", error); Assert.False(Directory.Exists(Target));
     }
