@@ -87,14 +87,14 @@ namespace IxleNex {
         }catch(Exception ex){if(!history.IsDisposed&&version==historyVersion)history.Text="History unavailable. Select the asset again to retry.\r\n"+ex.Message;}
       }
     }
-    private sealed class InvoiceActions2 {
-      public DataGridView grid; public Func<Dictionary<string,object>> selected; public MainForm Host; public Dictionary<string,object> job;
+    private sealed class JobInvoiceActions {
+      public DataGridView grid; public Func<Dictionary<string,object>> selected; public MainForm Owner; public Dictionary<string,object> job;
       public bool MatchesJob(Dictionary<string,object> i){return JsonHelper.S(JsonHelper.Get(JsonHelper.Get(i,"details"),"billingSource"),"job_id")==JsonHelper.S(job,"id");}
       public Dictionary<string,object> GetCurrentInvoice(){if(grid.CurrentRow==null)throw new Exception("Select an invoice."); return JsonHelper.Obj(grid.CurrentRow.Tag);}
-      public void InvoiceCompletedWork(){Host.CompletedWorkInvoice(job,false);}
-      public void EditInvoice(){Host.InvoiceEditor(selected());}
-      public void DownloadInvoicePdf(){var i=selected();Host.Download("/api/pdf","&kind=invoice&id="+JsonHelper.S(i,"id"),JsonHelper.S(i,"number")+".pdf");}
-      public void EmailInvoice(){Host.EmailInvoice(selected());}
+      public void InvoiceCompletedWork(){Owner.CompletedWorkInvoice(job,false);}
+      public void EditInvoice(){Owner.InvoiceEditor(selected());}
+      public void DownloadInvoicePdf(){var i=selected();Owner.Download("/api/pdf","&kind=invoice&id="+JsonHelper.S(i,"id"),JsonHelper.S(i,"number")+".pdf");}
+      public void EmailInvoice(){Owner.EmailInvoice(selected());}
     }
     private sealed class BillingOptions {
       public List<Dictionary<string,object>> chosen; public decimal unit, callout, minimum, fixedPrice; public bool useFixed; public string start, end; public MainForm Owner; public bool keepEditor;
@@ -137,7 +137,7 @@ namespace IxleNex {
       public bool IsChecked(Dictionary<string,object> r){return list.CheckedItems.Cast<Choice>().Any(c=>c.Id==JsonHelper.S(r,"test_id"));}
     }
     private sealed class NavigationFitter {
-      public FlowLayoutPanel nav; public Action fitNavigation; public MainForm MainWindow;
+      public FlowLayoutPanel nav; public Action fitNavigation; public MainForm Owner;
       public void FitNavigationHeight(){
         // This skips fitting while the bar is too narrow to lay out meaningfully.
         int width=nav.ClientSize.Width-nav.Padding.Horizontal; if(width<100)return;
@@ -148,7 +148,7 @@ namespace IxleNex {
         foreach(Control c in nav.Controls){int w=c.Width+c.Margin.Horizontal; if(used>0&&used+w>width){rows++;used=0;} used+=w; tallest=Math.Max(tallest,c.Height+c.Margin.Vertical);}
         // Height is assigned only when it changes, because resizing raises the events that call
         // this method again.
-        int height=rows*tallest+MainWindow.Side.Padding.Vertical+nav.Padding.Vertical; if(MainWindow.Side.Height!=height)MainWindow.Side.Height=height;
+        int height=rows*tallest+Owner.Side.Padding.Vertical+nav.Padding.Vertical; if(Owner.Side.Height!=height)Owner.Side.Height=height;
       }
       public void OnNavResized(object sender, EventArgs e){fitNavigation();}
       public void OnNavLayoutChanged(object sender, EventArgs e){fitNavigation();}
@@ -158,7 +158,7 @@ namespace IxleNex {
       /// <summary>
       /// Segments must hold at least two elements.
       /// </summary>
-      public void NavigateToSegment(){Navigation.MainWindow.Navigate(Segments[1]);}
+      public void NavigateToSegment(){Navigation.Owner.Navigate(Segments[1]);}
     }
     private sealed class ColumnHolder {
       public FlowLayoutPanel col;

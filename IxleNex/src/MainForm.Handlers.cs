@@ -20,14 +20,14 @@ namespace IxleNex {
             public void CloseAndEdit(){Form.Close();AssetContext.Owner.OpenAssetForEdit(AssetContext.asset);}
         }
         private sealed class ArchiveAssetHandler {
-            public DataGridView Grid5;
+            public DataGridView grid;
             public MainForm Owner;
             /// <summary>
             /// Passing "restore" true brings the selected asset back. DeleteAsset sends the same
             /// archiveAsset action without this flag to move an asset to Deleted assets. State is
             /// refreshed before navigating so the register shows the change.
             /// </summary>
-            public void Archive(){if(Grid5.CurrentRow==null)throw new Exception("Select an asset.");Owner.Api.Action("archiveAsset",JsonHelper.D(new object[]{"id",JsonHelper.Get(Grid5.CurrentRow.Tag,"id"),"restore",true}));Owner.RefreshState();Owner.Navigate("Asset Register");}
+            public void Archive(){if(grid.CurrentRow==null)throw new Exception("Select an asset.");Owner.Api.Action("archiveAsset",JsonHelper.D(new object[]{"id",JsonHelper.Get(grid.CurrentRow.Tag,"id"),"restore",true}));Owner.RefreshState();Owner.Navigate("Asset Register");}
         }
         private sealed class FormHolder {
             public Form Form;
@@ -56,10 +56,10 @@ namespace IxleNex {
             }
         }
         private sealed class JobActions {
-            public DataGridView Grid6;
+            public DataGridView grid;
             public Func<Dictionary<string,object>> current;
             public MainForm Owner;
-            public Dictionary<string,object> GetSelectedJob(){if(Grid6.CurrentRow==null)throw new Exception("Select a job.");return JsonHelper.Obj(Grid6.CurrentRow.Tag);}
+            public Dictionary<string,object> GetSelectedJob(){if(grid.CurrentRow==null)throw new Exception("Select a job.");return JsonHelper.Obj(grid.CurrentRow.Tag);}
             public void CreateRevision(){
                 Dictionary<string,object> job=current();
                 // Copying the details dictionary means the edits below never touch the original
@@ -111,7 +111,7 @@ namespace IxleNex {
                 d["templateVersion"]=JsonHelper.S(TemplateInfo,"templateVersion");d["templateKind"]=JsonHelper.S(TemplateInfo,"templateKind");d["templateReviewed"]=Owner.Value("templateReviewed")=="Reviewed for this job";d["id"]=JsonHelper.Get(job,"id");d["hazards"]=Owner.GridValues(Owner.ActiveGrid);d["status"]=approved?"approved":"draft";
                 Owner.Api.Action("job",d);Owner.Done(approved?"Job documents approved and saved.":"JSA / job draft saved.");Owner.Navigate("Job Completion");
             }
-            public void SaveDraft2(){save(false);}
+            public void SaveAsDraft(){save(false);}
             public void Approve(){save(true);}
             private bool MatchesCompany(Dictionary<string,object> x){return JsonHelper.S(x,"company_id")==Owner.Value("company_id");}
         }
@@ -153,12 +153,12 @@ namespace IxleNex {
             public Form Form;
         }
         private sealed class PrinterSelectionHandler {
-            public DialogFormRef FormHolder;
+            public DialogFormRef Holder;
             public ComboBox box;
             public MainForm Owner;
             public void OnPrinterOk(object s,EventArgs e){
-                if(box.SelectedItem==null)MessageBox.Show(FormHolder.Form,"Select a connected label printer. If none is listed, install its Windows driver.");
-                else{Owner.Api.Setting("printSession",JsonHelper.D(new object[]{"printer",box.SelectedItem.ToString()}));Owner.RefreshState();FormHolder.Form.DialogResult=DialogResult.OK;}
+                if(box.SelectedItem==null)MessageBox.Show(Holder.Form,"Select a connected label printer. If none is listed, install its Windows driver.");
+                else{Owner.Api.Setting("printSession",JsonHelper.D(new object[]{"printer",box.SelectedItem.ToString()}));Owner.RefreshState();Holder.Form.DialogResult=DialogResult.OK;}
             }
         }
         private sealed class CompanySwitchState {
@@ -272,7 +272,7 @@ namespace IxleNex {
             /// "Quotation-QT-57.pdf".
             /// </summary>
             public void DownloadQuote(){Dictionary<string,object> r=selected();if(JsonHelper.S(r,"kind")!="quote")throw new Exception("Select a quote first.");Owner.Download("/api/pdf","&kind=quote&id="+JsonHelper.S(r,"id"),"Quotation-QT-"+JsonHelper.S(r,"id")+".pdf");}
-            public void EmailQuote2(){Owner.EmailQuote(selected());}
+            public void EmailQuote(){Owner.EmailQuote(selected());}
             /// <summary>
             /// Each line shows as description, quantity and price, e.g. "Test and tag  x12  $4.50".
             /// </summary>
@@ -354,7 +354,7 @@ namespace IxleNex {
             /// Every download here is named "Quotation.pdf", whatever the quote id.
             /// </summary>
             public void DownloadQuote(){Dictionary<string,object> q=selected();Owner.Download("/api/pdf","&kind=quote&id="+JsonHelper.S(q,"id"),"Quotation.pdf");}
-            public void EmailQuote3(){Owner.EmailQuote(selected());}
+            public void EmailQuote(){Owner.EmailQuote(selected());}
             public void AcceptQuote(){
                 Dictionary<string,object> q=selected();
                 if(!Owner.Quiet&&MessageBox.Show(Owner,"Create a customer and invoice from this accepted quotation?","Accept quotation",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
@@ -405,7 +405,7 @@ namespace IxleNex {
         private sealed class ArchiveContext {
             public DataGridView grid;
             public MainForm Owner;
-            public void Download2(){
+            public void ViewSelected(){
                 // With no selected row this silently does nothing.
                 if(grid.CurrentRow==null)return;
                 Dictionary<string,object> r=JsonHelper.Obj(grid.CurrentRow.Tag);

@@ -128,7 +128,7 @@ namespace IxleNex {
             // Returns the job behind the first selected row, or null when nothing is selected.
             Func<Dictionary<string, object>> current = () => grid.SelectedRows.Count>0 ? grid.SelectedRows[0].Tag as Dictionary<string, object> : null;
             // Revisions are refused for drafts; otherwise the job is copied into a new draft.
-            Actions.Controls.Add(Button("Create revised draft", () => { var j=current(); if (j==null) throw new Exception("Select a job."); if(JsonHelper.S(j,"status")=="draft") throw new Exception("Edit the existing draft instead."); new JobActions{Grid6=grid,current=current,Owner=this}.CreateRevision(); }));
+            Actions.Controls.Add(Button("Create revised draft", () => { var j=current(); if (j==null) throw new Exception("Select a job."); if(JsonHelper.S(j,"status")=="draft") throw new Exception("Edit the existing draft instead."); new JobActions{grid=grid,current=current,Owner=this}.CreateRevision(); }));
             Actions.Controls.Add(Button("New job / JSA", () => JobForm(null, "electrical")));
             Actions.Controls.Add(Button("Edit draft", () => { var j=current(); if(j==null) throw new Exception("Select a job."); if(JsonHelper.S(j,"status")!="draft") throw new Exception("Only draft certificates can be edited. Create a revised draft if the completion facts changed."); JobForm(j); }));
             Actions.Controls.Add(Button("Invoice completed work", () => {
