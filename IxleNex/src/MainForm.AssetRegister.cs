@@ -675,9 +675,7 @@ namespace IxleNex {
 
             WorkspaceNav.Clear();
 
-            foreach (var g in WorkspaceGroups) {
-
-                var workspace = g;
+            foreach (var workspace in WorkspaceGroups) {
 
                 // Three workspace names get different button labels; the others show as named.
                 var label = workspace[0] == "Field work" ? "Inspection" : workspace[0] == "Accounts" ? "Billing" : workspace[0] == "Preferences" ? "Settings" : workspace[0];
@@ -712,27 +710,25 @@ namespace IxleNex {
 
             AssetNavButton = Button("Assets", () => Navigate("Asset Register"));
 
-            var assets = AssetNavButton;
+            AssetNavButton.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
 
-            assets.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            AssetNavButton.FlatAppearance.BorderSize = 0;
 
-            assets.FlatAppearance.BorderSize = 0;
+            AssetNavButton.AutoSize = false;
 
-            assets.AutoSize = false;
+            AssetNavButton.Size = new System.Drawing.Size(72, 32);
 
-            assets.Size = new System.Drawing.Size(72, 32);
+            AssetNavButton.Font = new Font("Segoe UI", 10F);
 
-            assets.Font = new Font("Segoe UI", 10F);
+            AssetNavButton.Size = new System.Drawing.Size(TextRenderer.MeasureText("Assets", AssetNavButton.Font).Width + 24, 40);
 
-            assets.Size = new System.Drawing.Size(TextRenderer.MeasureText("Assets", assets.Font).Width + 24, 40);
+            AssetNavButton.Padding = System.Windows.Forms.Padding.Empty;
 
-            assets.Padding = System.Windows.Forms.Padding.Empty;
-
-            nav.Controls.Add(assets);
+            nav.Controls.Add(AssetNavButton);
 
             // This puts Assets fourth among the navigation buttons, after the first three
             // workspace buttons.
-            nav.Controls.SetChildIndex(assets, 3);
+            nav.Controls.SetChildIndex(AssetNavButton, 3);
 
             // Everything is shown and laid out first, then any button that wrapped past the width
             // (less 6 px) or below the panel height is hidden. Wrapped rows therefore disappear

@@ -37,16 +37,16 @@ public partial class MainForm : Form {
   // The key is the Inputs entry whose control sits inside this panel. It is null when none does,
   // and that sends the panel to the right column. Grids and the button rows (More details; Change
   // company / site with Recall, New asset and the fire procedure buttons) are kept.
-  foreach(var control in controls){Body.Controls.Remove(control);var fieldProperties=control as FlowLayoutPanel;var key=Inputs.FirstOrDefault(x=>control.Contains(x.Value)).Key;
-   if(fieldProperties!=null && Convert.ToString(fieldProperties.Tag)=="field"){
-    fieldProperties.Width=520;fieldProperties.WrapContents=false;fieldProperties.FlowDirection=FlowDirection.TopDown;fieldProperties.AutoSize=false;fieldProperties.Margin=new Padding(0,0,0,6);
-    var label=fieldProperties.Controls.Cast<Control>().OfType<Label>().FirstOrDefault();
-    Control editor=fieldProperties.Controls.Cast<Control>().FirstOrDefault(x=>x is TextBox||x is ComboBox);
+  foreach(var control in controls){Body.Controls.Remove(control);var fieldRow=control as FlowLayoutPanel;var key=Inputs.FirstOrDefault(x=>control.Contains(x.Value)).Key;
+   if(fieldRow!=null && Convert.ToString(fieldRow.Tag)=="field"){
+    fieldRow.Width=520;fieldRow.WrapContents=false;fieldRow.FlowDirection=FlowDirection.TopDown;fieldRow.AutoSize=false;fieldRow.Margin=new Padding(0,0,0,6);
+    var label=fieldRow.Controls.Cast<Control>().OfType<Label>().FirstOrDefault();
+    Control editor=fieldRow.Controls.Cast<Control>().FirstOrDefault(x=>x is TextBox||x is ComboBox);
     if(label!=null){label.Margin=Padding.Empty;label.Width=510;label.Height=28;label.Font=new Font("Segoe UI",10,FontStyle.Bold);label.ForeColor=Color.FromArgb(71,85,105);}
     // The extra 44 pixels leave room for the 28-pixel label above the editor.
-    if(editor!=null){editor.Margin=new Padding(0,2,0,0);editor.Width=510;fieldProperties.Height=editor.Height+44;}
-    cols[asset.Contains(key)?0:1].Controls.Add(fieldProperties);
-   } else if(control is DataGridView || (fieldProperties != null && fieldProperties.Controls.Cast<Control>().OfType<Button>().Any(b=>b.Text=="More details"||b.Text=="Change company / site"))){control.Width=520;cols[1].Controls.Add(control);}
+    if(editor!=null){editor.Margin=new Padding(0,2,0,0);editor.Width=510;fieldRow.Height=editor.Height+44;}
+    cols[asset.Contains(key)?0:1].Controls.Add(fieldRow);
+   } else if(control is DataGridView || (fieldRow != null && fieldRow.Controls.Cast<Control>().OfType<Button>().Any(b=>b.Text=="More details"||b.Text=="Change company / site"))){control.Width=520;cols[1].Controls.Add(control);}
    else control.Dispose();}
   var pass=Button("PASS  Ctrl+R",()=>SetResult("PASS"));pass.BackColor=Color.FromArgb(209,250,229);Actions.Controls.Add(pass);
   // Focus the failure field so the reason can be typed straight away.

@@ -18,8 +18,8 @@ public partial class MainForm : Form {
   if(Value("result")=="FAIL"&&Value("failure").Trim()=="")errors.Add(Inputs.ContainsKey("serviceLevel")||!fire?"Failure / defect reason":"Problem found");
   if(Inputs.ContainsKey("serviceLevel"))foreach(var f in new[]{new[]{"procedureReference","Site / procedure reference"},new[]{"serviceLevel","Service level / visit scope"},new[]{"serviceStatus","Service status"}})if(Value(f[0]).Trim()=="")errors.Add(f[1]);
   if(errors.Count>0)throw new Exception("Complete before saving:\n• "+string.Join("\n• ",errors));
-  var d2=Values();d2["id"]=SelectedAsset==null?null:JsonHelper.Get(SelectedAsset,"id");d2["company_id"]=WorkingCompany;d2["site_id"]=FileSite();d2["fire"]=fire;if(ActiveGrid!=null)d2["checklist"]=GridValues(ActiveGrid);
-  var id=Convert.ToString(Api.Action("test",d2));ClearDraft();RefreshState();
+  var d=Values();d["id"]=SelectedAsset==null?null:JsonHelper.Get(SelectedAsset,"id");d["company_id"]=WorkingCompany;d["site_id"]=FileSite();d["fire"]=fire;if(ActiveGrid!=null)d["checklist"]=GridValues(ActiveGrid);
+  var id=Convert.ToString(Api.Action("test",d));ClearDraft();RefreshState();
   SelectedAsset=JsonHelper.Rows(JsonHelper.Get(State,"assets")).FirstOrDefault(a=>JsonHelper.S(a,"id")==id);var number=JsonHelper.S(SelectedAsset,"number");
   if(next)SelectedAsset=null;Navigate(Page);Status.Text=number+" saved"+(next?" — ready for the next asset":" — Ctrl+P prints its tag");
  }

@@ -187,11 +187,10 @@ namespace IxleNex {
         void BuildWorkspaceMenu(FlowLayoutPanel menu){
             menu.Top=165; menu.Height=Height-260;
             foreach(var group in WorkspaceGroups){
-                var current=group;
                 // group[0] is the menu label and the rest are page names. The click does nothing
                 // if the current page is already in this group. Otherwise it goes to the group's
                 // first page, or to Companies when the group has no pages.
-                Button b=Button(group[0],delegate{ if(current.Any(p=>p==Page))return; SaveDraft(); Navigate(current.Skip(1).FirstOrDefault()??"Companies");});
+                Button b=Button(group[0],delegate{ if(group.Any(p=>p==Page))return; SaveDraft(); Navigate(group.Skip(1).FirstOrDefault()??"Companies");});
                 b.AutoSize=false;b.Size=new Size(184,48);b.TextAlign=ContentAlignment.MiddleLeft;b.Padding=new Padding(14,0,0,0);b.Margin=new Padding(0,0,0,7);b.BackColor=Ink;b.ForeColor=Color.White;b.FlatAppearance.BorderSize=0;
                 WorkspaceNav[group[0]]=b;menu.Controls.Add(b);
             }
@@ -209,11 +208,10 @@ namespace IxleNex {
             // Disposing a control removes it from its parent, so the collection is copied first to
             // avoid changing it while it is enumerated.
             foreach(Control c in WorkspaceTabs.Controls.Cast<Control>().ToArray())c.Dispose();WorkspaceTabs.Controls.Clear();
-            foreach(var page in group.Skip(1)){
-                var current=page;
-                var b=Button(page,delegate{if(Page!=current){SaveDraft();Navigate(current);}});
+            foreach(var current in group.Skip(1)){
+                var b=Button(current,delegate{if(Page!=current){SaveDraft();Navigate(current);}});
                 b.Padding=new Padding(10,2,10,2);b.Font=new Font("Segoe UI",10f);b.AutoSize=false;
-                b.Size=new Size(TextRenderer.MeasureText(page,b.Font).Width+28,38);b.Padding=Padding.Empty;b.BackColor=Page==current?Teal:Color.White;b.ForeColor=Page==current?Color.White:Ink;WorkspaceTabs.Controls.Add(b);
+                b.Size=new Size(TextRenderer.MeasureText(current,b.Font).Width+28,38);b.Padding=Padding.Empty;b.BackColor=Page==current?Teal:Color.White;b.ForeColor=Page==current?Color.White:Ink;WorkspaceTabs.Controls.Add(b);
             }
             foreach(var pair in WorkspaceNav){pair.Value.BackColor=pair.Key==group[0]?Teal:Color.White;pair.Value.ForeColor=pair.Key==group[0]?Color.White:Ink;}
             // The Asset Register has its own nav button. While it is open, the Field work entry is
