@@ -63,7 +63,7 @@ public partial class MainForm : Form {
  /// <summary>
  /// If the draft cannot be saved, the form closes only when the user answers Yes.
  /// </summary>
- void Closing(object s,FormClosingEventArgs e){try{SaveDraft();}catch(Exception error){if(MessageBox.Show("Draft could not be saved: "+error.Message+"\nClose anyway?","ObroFen",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)e.Cancel=true;}}
- void Closed(object s,FormClosedEventArgs e){if(ViewCleanup!=null)ViewCleanup();Tray.Dispose();Autosave.Dispose();Heartbeat.Dispose();Api.Dispose();}
+ void MainForm_FormClosing(object s,FormClosingEventArgs e){try{SaveDraft();}catch(Exception error){if(MessageBox.Show("Draft could not be saved: "+error.Message+"\nClose anyway?","ObroFen",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)e.Cancel=true;}}
+ void MainForm_FormClosed(object s,FormClosedEventArgs e){if(ViewCleanup!=null)ViewCleanup();Tray.Dispose();Autosave.Dispose();Heartbeat.Dispose();Api.Dispose();}
  void View_Resize(object s,EventArgs e)=>FitLayout();void MainShown(object s,EventArgs e)=>Safe(StartupSession);
 }}
