@@ -71,18 +71,18 @@ public sealed class LocalApi : IDisposable {
         var l = v as IList; if (l != null && !(v is string)) { var r = new object[l.Count]; for (int i = 0; i < r.Length; i++) r[i] = Copy(l[i]); return r; }
         return v;
     }
-    List<Dictionary<string,object>> T(string name) { return (List<Dictionary<string,object>>)db[name]; }
+    internal List<Dictionary<string,object>> Table(string name) { return (List<Dictionary<string,object>>)db[name]; }
     Dictionary<string,object> O(string name) { return (Dictionary<string,object>)db[name]; }
     int NextId(string table) {
         // The sequence is stored with the records; a store without one starts after the highest id present.
         var seq = O("seq"); int max = (int)JsonHelper.N(seq, table);
-        if (!seq.ContainsKey(table)) foreach (var t in Tables.Where(x => x == table || x == "archivedAssets" && table == "assets" || x == "archivedCompanies" && table == "companies")) foreach (var r in T(t)) max = Math.Max(max, (int)JsonHelper.N(r, "id"));
-        if (!seq.ContainsKey(table) && table == "tests") foreach (var a in T("assets").Concat(T("archivedAssets"))) foreach (var r in JsonHelper.Rows(JsonHelper.Get(a, "records"))) max = Math.Max(max, (int)JsonHelper.N(r, "test_id"));
+        if (!seq.ContainsKey(table)) foreach (var t in Tables.Where(x => x == table || x == "archivedAssets" && table == "assets" || x == "archivedCompanies" && table == "companies")) foreach (var r in Table(t)) max = Math.Max(max, (int)JsonHelper.N(r, "id"));
+        if (!seq.ContainsKey(table) && table == "tests") foreach (var a in Table("assets").Concat(Table("archivedAssets"))) foreach (var r in JsonHelper.Rows(JsonHelper.Get(a, "records"))) max = Math.Max(max, (int)JsonHelper.N(r, "test_id"));
         seq[table] = max + 1; return max + 1;
     }
     static bool Truthy(object v) { var s = JsonHelper.Text(v).Trim().ToLowerInvariant(); return s == "true" || s == "1" || s == "yes" || s == "on"; }
     static bool NoId(object id) { return id == null || JsonHelper.Text(id) == "" || JsonHelper.Text(id) == "0"; }
-    static Dictionary<string,object> Find(List<Dictionary<string,object>> rows, object id) { var s = JsonHelper.Text(id); return rows.FirstOrDefault(r => JsonHelper.S(r, "id") == s); }
+    internal static Dictionary<string,object> Find(List<Dictionary<string,object>> rows, object id) { var s = JsonHelper.Text(id); return rows.FirstOrDefault(r => JsonHelper.S(r, "id") == s); }
     static string Today() { return DateTime.Today.ToString("yyyy-MM-dd"); }
     void Save() {
         var tmp = Path.Combine(DataPath, ".obrofen-data-" + Guid.NewGuid().ToString("N") + ".tmp");
@@ -97,12 +97,12 @@ public sealed class LocalApi : IDisposable {
             if (path != "/api/state") throw new Exception("Unknown request " + path);
             var s = new Dictionary<string,object>();
             foreach (var kv in db) if (kv.Key != "seq" && !Tables.Contains(kv.Key)) s[kv.Key] = Copy(kv.Value);
-            foreach (var t in Tables) s[t] = T(t).Select(r => (Dictionary<string,object>)Copy(r)).ToList();
-            s["assets"] = T("assets").Select(AssetOut).ToList();
-            s["archivedAssets"] = T("archivedAssets").Select(AssetOut).ToList();
-            s["tests"] = T("assets").SelectMany(a => Records(a).Select(r => JsonHelper.D("payload", JsonHelper.D("test_id", JsonHelper.Get(r, "test_id"), "asset_id", JsonHelper.Get(a, "id"), "number", JsonHelper.Get(a, "number"), "description", JsonHelper.Get(a, "description"), "location", JsonHelper.Get(a, "location"), "test_method", IsFire(a) ? "fire" : "electrical", "test_date", JsonHelper.Get(r, "date"), "createdAt", JsonHelper.Get(r, "createdAt"), "inspections", 1, "result", JsonHelper.Get(r, "result"), "company_id", JsonHelper.Get(a, "company_id"), "site_id", JsonHelper.Get(a, "site_id"))))).ToList();
+            foreach (var t in Tables) s[t] = Table(t).Select(r => (Dictionary<string,object>)Copy(r)).ToList();
+            s["assets"] = Table("assets").Select(AssetOut).ToList();
+            s["archivedAssets"] = Table("archivedAssets").Select(AssetOut).ToList();
+            s["tests"] = Table("assets").SelectMany(a => Records(a).Select(r => JsonHelper.D("payload", JsonHelper.D("test_id", JsonHelper.Get(r, "test_id"), "asset_id", JsonHelper.Get(a, "id"), "number", JsonHelper.Get(a, "number"), "description", JsonHelper.Get(a, "description"), "location", JsonHelper.Get(a, "location"), "test_method", IsFire(a) ? "fire" : "electrical", "test_date", JsonHelper.Get(r, "date"), "createdAt", JsonHelper.Get(r, "createdAt"), "inspections", 1, "result", JsonHelper.Get(r, "result"), "company_id", JsonHelper.Get(a, "company_id"), "site_id", JsonHelper.Get(a, "site_id"))))).ToList();
             foreach (var i in (List<Dictionary<string,object>>)s["invoices"]) i["site_id"] = JsonHelper.S(JsonHelper.Get(i, "details"), "site_id");
-            foreach (var q in (List<Dictionary<string,object>>)s["crm"]) { var c = Find(T("companies"), JsonHelper.Get(q, "company_id")); if (c != null) q["client"] = Copy(c); else if (Truthy(JsonHelper.Get(q, "enquiry"))) q["client"] = JsonHelper.D("name", JsonHelper.S(q, "contactName"), "details", JsonHelper.D("email", JsonHelper.S(q, "email"), "phone", JsonHelper.S(q, "phone"), "address", JsonHelper.S(q, "address"))); }
+            foreach (var q in (List<Dictionary<string,object>>)s["crm"]) { var c = Find(Table("companies"), JsonHelper.Get(q, "company_id")); if (c != null) q["client"] = Copy(c); else if (Truthy(JsonHelper.Get(q, "enquiry"))) q["client"] = JsonHelper.D("name", JsonHelper.S(q, "contactName"), "details", JsonHelper.D("email", JsonHelper.S(q, "email"), "phone", JsonHelper.S(q, "phone"), "address", JsonHelper.S(q, "address"))); }
             foreach (var j in (List<Dictionary<string,object>>)s["jobs"]) JobOut(j);
             return s;
         }
@@ -113,7 +113,7 @@ public sealed class LocalApi : IDisposable {
     Dictionary<string,object> AssetOut(Dictionary<string,object> stored) {
         var a = (Dictionary<string,object>)Copy(stored); var recs = Records(stored); var last = recs.LastOrDefault(); bool fire = IsFire(stored);
         var values = JsonHelper.Obj(Copy(JsonHelper.Get(last, "values")));
-        var site = Find(T("sites"), JsonHelper.Get(stored, "site_id"));
+        var site = Find(Table("sites"), JsonHelper.Get(stored, "site_id"));
         a.Remove("records");
         a["result"] = JsonHelper.S(last, "result"); a["date"] = JsonHelper.S(last, "date"); a["due"] = JsonHelper.S(last, "due");
         a["site"] = JsonHelper.S(site, "name"); a["site_location"] = JsonHelper.S(site, "name") + (JsonHelper.S(stored, "location") == "" ? "" : " · " + JsonHelper.S(stored, "location"));
@@ -134,7 +134,7 @@ public sealed class LocalApi : IDisposable {
     public List<Dictionary<string,object>> History(string id) {
         lock (gate) {
             Live();
-            var a = Find(T("assets"), id) ?? Find(T("archivedAssets"), id);
+            var a = Find(Table("assets"), id) ?? Find(Table("archivedAssets"), id);
             return a == null ? new List<Dictionary<string,object>>() : Records(a).AsEnumerable().Reverse().Select(r => JsonHelper.D("test_id", JsonHelper.Get(r, "test_id"), "date", JsonHelper.S(r, "date"), "result", JsonHelper.S(r, "result"), "due", JsonHelper.S(r, "due"), "createdAt", JsonHelper.S(r, "createdAt"), "operator", JsonHelper.S(r, "operator"), "details", Copy(JsonHelper.Get(r, "values")), "checklist", Copy(JsonHelper.Get(r, "checklist")))).ToList();
         }
     }
@@ -166,7 +166,7 @@ public sealed class LocalApi : IDisposable {
                 case "test": result = SaveTest(p); break;
                 case "archiveAsset": result = ArchiveAsset(JsonHelper.Get(p, "id"), Truthy(JsonHelper.Get(p, "restore"))); break;
                 case "invoice": result = SaveInvoice(p); break;
-                case "paid": { var inv = Find(T("invoices"), JsonHelper.Get(p, "id")); if (inv == null) throw new Exception("That invoice no longer exists."); inv["paid"] = Truthy(JsonHelper.Get(p, "paid")) ? 1 : 0; result = inv["id"]; break; }
+                case "paid": { var inv = Find(Table("invoices"), JsonHelper.Get(p, "id")); if (inv == null) throw new Exception("That invoice no longer exists."); inv["paid"] = Truthy(JsonHelper.Get(p, "paid")) ? 1 : 0; result = inv["id"]; break; }
                 case "crm": case "quotation": result = SaveCrm(p, name == "quotation"); break;
                 case "convert-enquiry": case "acceptEnquiry": result = ConvertEnquiry(p); break;
                 case "jobTemplate": return JobTemplate(JsonHelper.S(p, "kind"));
@@ -181,17 +181,17 @@ public sealed class LocalApi : IDisposable {
 
     object SaveCompany(Dictionary<string,object> p) {
         var name = JsonHelper.S(p, "name").Trim(); if (name == "") throw new Exception("Enter the company name.");
-        var c = NoId(JsonHelper.Get(p, "id")) ? null : Find(T("companies"), JsonHelper.Get(p, "id"));
-        if (c == null) { if (!NoId(JsonHelper.Get(p, "id"))) throw new Exception("That company no longer exists."); c = JsonHelper.D("id", NextId("companies"), "code", "", "details", JsonHelper.D()); T("companies").Add(c); }
+        var c = NoId(JsonHelper.Get(p, "id")) ? null : Find(Table("companies"), JsonHelper.Get(p, "id"));
+        if (c == null) { if (!NoId(JsonHelper.Get(p, "id"))) throw new Exception("That company no longer exists."); c = JsonHelper.D("id", NextId("companies"), "code", "", "details", JsonHelper.D()); Table("companies").Add(c); }
         c["name"] = name; if (p.ContainsKey("code")) c["code"] = JsonHelper.S(p, "code");
         if (JsonHelper.Get(p, "details") is Dictionary<string,object>) c["details"] = p["details"];
         return c["id"];
     }
     object SaveSite(Dictionary<string,object> p) {
-        var company = Find(T("companies"), JsonHelper.Get(p, "company_id")); if (company == null) throw new Exception("Select a company first.");
+        var company = Find(Table("companies"), JsonHelper.Get(p, "company_id")); if (company == null) throw new Exception("Select a company first.");
         var name = JsonHelper.S(p, "name").Trim(); if (name == "") throw new Exception("Enter the site name.");
-        var s = NoId(JsonHelper.Get(p, "id")) ? null : Find(T("sites"), JsonHelper.Get(p, "id"));
-        if (s == null) { s = JsonHelper.D("id", NextId("sites"), "code", "", "address", ""); T("sites").Add(s); }
+        var s = NoId(JsonHelper.Get(p, "id")) ? null : Find(Table("sites"), JsonHelper.Get(p, "id"));
+        if (s == null) { s = JsonHelper.D("id", NextId("sites"), "code", "", "address", ""); Table("sites").Add(s); }
         s["company_id"] = company["id"]; s["name"] = name; foreach (var k in new[] { "code", "address" }) if (p.ContainsKey(k)) s[k] = JsonHelper.S(p, k);
         return s["id"];
     }
@@ -199,27 +199,27 @@ public sealed class LocalApi : IDisposable {
     object ArchiveCompany(object id, bool restore) {
         var key = JsonHelper.Text(id); var moved = new[] { "sites", "assets", "archivedAssets", "invoices", "crm", "jobs" };
         if (!restore) {
-            var c = Find(T("companies"), id); if (c == null) throw new Exception("Choose a company first.");
+            var c = Find(Table("companies"), id); if (c == null) throw new Exception("Choose a company first.");
             var records = new Dictionary<string,object>();
-            foreach (var t in moved) { var rows = T(t).Where(r => JsonHelper.S(r, "company_id") == key).ToList(); records[t] = rows.Cast<object>().ToList(); T(t).RemoveAll(rows.Contains); }
-            T("companies").Remove(c); c["records"] = records; c["archivedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm"); T("archivedCompanies").Add(c);
+            foreach (var t in moved) { var rows = Table(t).Where(r => JsonHelper.S(r, "company_id") == key).ToList(); records[t] = rows.Cast<object>().ToList(); Table(t).RemoveAll(rows.Contains); }
+            Table("companies").Remove(c); c["records"] = records; c["archivedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm"); Table("archivedCompanies").Add(c);
         } else {
-            var c = Find(T("archivedCompanies"), id); if (c == null) throw new Exception("Choose one deleted company.");
-            foreach (var t in moved) T(t).AddRange(JsonHelper.Rows(JsonHelper.Get(JsonHelper.Get(c, "records"), t)));
-            foreach (var t in moved) T(t).Sort((x, y) => JsonHelper.N(x, "id").CompareTo(JsonHelper.N(y, "id")));
-            c.Remove("records"); c.Remove("archivedAt"); T("archivedCompanies").Remove(c); T("companies").Add(c); T("companies").Sort((x, y) => JsonHelper.N(x, "id").CompareTo(JsonHelper.N(y, "id")));
+            var c = Find(Table("archivedCompanies"), id); if (c == null) throw new Exception("Choose one deleted company.");
+            foreach (var t in moved) Table(t).AddRange(JsonHelper.Rows(JsonHelper.Get(JsonHelper.Get(c, "records"), t)));
+            foreach (var t in moved) Table(t).Sort((x, y) => JsonHelper.N(x, "id").CompareTo(JsonHelper.N(y, "id")));
+            c.Remove("records"); c.Remove("archivedAt"); Table("archivedCompanies").Remove(c); Table("companies").Add(c); Table("companies").Sort((x, y) => JsonHelper.N(x, "id").CompareTo(JsonHelper.N(y, "id")));
         }
         return id;
     }
     object ArchiveAsset(object id, bool restore) {
-        var from = T(restore ? "archivedAssets" : "assets"); var a = Find(from, id); if (a == null) throw new Exception(restore ? "Choose a deleted asset." : "Choose an asset first.");
-        from.Remove(a); var to = T(restore ? "assets" : "archivedAssets"); to.Add(a); to.Sort((x, y) => JsonHelper.N(x, "id").CompareTo(JsonHelper.N(y, "id")));
+        var from = Table(restore ? "archivedAssets" : "assets"); var a = Find(from, id); if (a == null) throw new Exception(restore ? "Choose a deleted asset." : "Choose an asset first.");
+        from.Remove(a); var to = Table(restore ? "assets" : "archivedAssets"); to.Add(a); to.Sort((x, y) => JsonHelper.N(x, "id").CompareTo(JsonHelper.N(y, "id")));
         if (restore) a.Remove("deletedAt"); else a["deletedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
         return a["id"];
     }
     /// <summary>Seeds a business, two companies, sites and tested assets, only into an empty store.</summary>
     object Demo() {
-        if (T("companies").Count > 0 || T("archivedCompanies").Count > 0 || db["business"] != null) return false;
+        if (Table("companies").Count > 0 || Table("archivedCompanies").Count > 0 || db["business"] != null) return false;
         db["business"] = JsonHelper.D("business", "Demo Test & Tag Pty Ltd", "trading", "Demo Test & Tag", "abn", "12 345 678 901", "phone", "07 5555 0100", "email", "office@demo-testtag.example", "address", "1 Demo Street, Brisbane QLD 4000", "bank", "BSB 000-000 Account 12345678", "operator", "Alex Tester", "licence", "Electrical licence 123456", "logo", "");
         var c1 = SaveCompany(JsonHelper.D("name", "Harbour Cafe Group", "code", "HCG", "details", JsonHelper.D("address", "10 Wharf Road, Brisbane QLD 4000", "abn", "98 765 432 109", "email", "accounts@harbourcafe.example", "phone", "07 5555 0111", "contact", "Sam Lee")));
         var c2 = SaveCompany(JsonHelper.D("name", "Northside Builders", "code", "NSB", "details", JsonHelper.D("address", "22 Quarry Lane, Chermside QLD 4032", "abn", "11 222 333 444", "email", "office@northside.example", "phone", "07 5555 0122", "contact", "Jo Smith")));
@@ -239,10 +239,10 @@ public sealed class LocalApi : IDisposable {
     /// </summary>
     object SaveTest(Dictionary<string,object> p) {
         bool fire = Truthy(JsonHelper.Get(p, "fire"));
-        var a = NoId(JsonHelper.Get(p, "id")) ? null : Find(T("assets"), JsonHelper.Get(p, "id"));
+        var a = NoId(JsonHelper.Get(p, "id")) ? null : Find(Table("assets"), JsonHelper.Get(p, "id"));
         if (a == null && !NoId(JsonHelper.Get(p, "id"))) throw new Exception("That asset was deleted. Restore it from Deleted assets first.");
         var company = JsonHelper.Get(a, "company_id") ?? JsonHelper.Get(p, "company_id"); var siteId = JsonHelper.Get(a, "site_id") ?? JsonHelper.Get(p, "site_id");
-        var site = Find(T("sites"), siteId); if (site == null || JsonHelper.S(site, "company_id") != JsonHelper.Text(company)) throw new Exception("Choose a company and site first.");
+        var site = Find(Table("sites"), siteId); if (site == null || JsonHelper.S(site, "company_id") != JsonHelper.Text(company)) throw new Exception("Choose a company and site first.");
         var errors = new List<string>();
         if (JsonHelper.S(p, "description").Trim() == "") errors.Add("Description");
         var result = JsonHelper.S(p, "result"); if (result != "PASS" && result != "FAIL") errors.Add("Result (PASS or FAIL)");
@@ -255,7 +255,7 @@ public sealed class LocalApi : IDisposable {
             due = date.AddMonths((int)months).ToString("yyyy-MM-dd");
         }
         DateTime dueDate; if (!DateTime.TryParseExact(due, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out dueDate)) throw new Exception("Next due date must be YYYY-MM-DD.");
-        if (a == null) { int id = NextId("assets"); a = JsonHelper.D("id", id, "number", (fire ? "F" : "T") + id.ToString("D5"), "company_id", Find(T("sites"), siteId)["company_id"], "site_id", site["id"], "required_test", fire ? "fire" : "electrical", "records", new List<object>(), "createdAt", DateTime.Now.ToString("s")); T("assets").Add(a); }
+        if (a == null) { int id = NextId("assets"); a = JsonHelper.D("id", id, "number", (fire ? "F" : "T") + id.ToString("D5"), "company_id", Find(Table("sites"), siteId)["company_id"], "site_id", site["id"], "required_test", fire ? "fire" : "electrical", "records", new List<object>(), "createdAt", DateTime.Now.ToString("s")); Table("assets").Add(a); }
         a["description"] = JsonHelper.S(p, "description").Trim(); a["location"] = JsonHelper.S(p, "location"); a["type"] = type; a["profile"] = fire ? "FIRE" : JsonHelper.S(p, "profile");
         var values = new Dictionary<string,object>(); foreach (var kv in p) if (kv.Key != "checklist" && kv.Key != "fire" && kv.Key != "id" && kv.Key != "company_id" && kv.Key != "site_id") values[kv.Key] = JsonHelper.Text(kv.Value);
         values["due"] = due;
@@ -271,18 +271,18 @@ public sealed class LocalApi : IDisposable {
     internal static decimal Dec(object v) { decimal d; return v is decimal ? (decimal)v : v is int ? (int)v : decimal.TryParse(JsonHelper.Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : 0m; }
     /// <summary>Creates or edits an invoice. An edit files the old version in invoiceRevisions first.</summary>
     object SaveInvoice(Dictionary<string,object> p) {
-        var company = Find(T("companies"), JsonHelper.Get(p, "company_id")); if (company == null) throw new Exception("Choose the customer company.");
+        var company = Find(Table("companies"), JsonHelper.Get(p, "company_id")); if (company == null) throw new Exception("Choose the customer company.");
         var details = JsonHelper.Obj(JsonHelper.Get(p, "details")); if (JsonHelper.Rows(JsonHelper.Get(details, "lines")).Count == 0) throw new Exception("Add at least one invoice line.");
-        var inv = NoId(JsonHelper.Get(p, "id")) ? null : Find(T("invoices"), JsonHelper.Get(p, "id"));
+        var inv = NoId(JsonHelper.Get(p, "id")) ? null : Find(Table("invoices"), JsonHelper.Get(p, "id"));
         if (inv == null && !NoId(JsonHelper.Get(p, "id"))) throw new Exception("That invoice no longer exists.");
         var number = JsonHelper.S(p, "number").Trim();
         if (number == "") number = inv != null ? JsonHelper.S(inv, "number") : NextNumber();
-        if (T("invoices").Any(i => i != inv && JsonHelper.S(i, "number") == number)) throw new Exception("Invoice number " + number + " is already used.");
+        if (Table("invoices").Any(i => i != inv && JsonHelper.S(i, "number") == number)) throw new Exception("Invoice number " + number + " is already used.");
         if (inv != null) {
             var list = JsonHelper.Rows(JsonHelper.Get(O("invoiceRevisions"), JsonHelper.S(inv, "id"))).Cast<object>().ToList();
             list.Add(JsonHelper.D("revisedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), "number", inv["number"], "date", JsonHelper.Get(inv, "date"), "due", JsonHelper.Get(inv, "due"), "details", JsonHelper.Json.Serialize(JsonHelper.Get(inv, "details"))));
             O("invoiceRevisions")[JsonHelper.S(inv, "id")] = list;
-        } else { inv = JsonHelper.D("id", NextId("invoices"), "paid", 0, "status", "issued", "createdAt", DateTime.Now.ToString("s")); T("invoices").Add(inv); }
+        } else { inv = JsonHelper.D("id", NextId("invoices"), "paid", 0, "status", "issued", "createdAt", DateTime.Now.ToString("s")); Table("invoices").Add(inv); }
         details["total"] = Cents(details); if (JsonHelper.Get(details, "gst") == null || JsonHelper.S(details, "gst") == "") details["gst"] = 10;
         if (JsonHelper.Get(details, "job_id") == null || JsonHelper.S(details, "job_id") == "") { var job = JsonHelper.Get(JsonHelper.Get(details, "billingSource"), "job_id"); details["job_id"] = job == null || JsonHelper.Text(job) == "" ? null : (object)(int)JsonHelper.Num(job); }
         if (JsonHelper.Get(details, "site_id") == null) details["site_id"] = "";
@@ -290,14 +290,14 @@ public sealed class LocalApi : IDisposable {
         inv["details"] = details;
         return inv["id"];
     }
-    string NextNumber() { int n = T("invoices").Count + 1; while (T("invoices").Any(i => JsonHelper.S(i, "number") == "INV-" + n.ToString("D5"))) n++; return "INV-" + n.ToString("D5"); }
+    string NextNumber() { int n = Table("invoices").Count + 1; while (Table("invoices").Any(i => JsonHelper.S(i, "number") == "INV-" + n.ToString("D5"))) n++; return "INV-" + n.ToString("D5"); }
     /// <summary>Notes, follow-ups, appointments and quotes. done and enquiry are stored as bools.</summary>
     object SaveCrm(Dictionary<string,object> p, bool quote) {
-        var action = JsonHelper.S(p, "action"); var r = NoId(JsonHelper.Get(p, "id")) ? null : Find(T("crm"), JsonHelper.Get(p, "id"));
+        var action = JsonHelper.S(p, "action"); var r = NoId(JsonHelper.Get(p, "id")) ? null : Find(Table("crm"), JsonHelper.Get(p, "id"));
         if (action == "complete") { if (r == null) throw new Exception("Select an entry."); r["done"] = true; return r["id"]; }
         if (action == "convert") {
             if (r == null || JsonHelper.S(r, "kind") != "quote") throw new Exception("Select a quote first.");
-            if (JsonHelper.S(r, "invoice_id") != "") throw new Exception("This quote was already converted to invoice " + JsonHelper.S(Find(T("invoices"), r["invoice_id"]), "number") + ".");
+            if (JsonHelper.S(r, "invoice_id") != "") throw new Exception("This quote was already converted to invoice " + JsonHelper.S(Find(Table("invoices"), r["invoice_id"]), "number") + ".");
             var id = SaveInvoice(JsonHelper.D("company_id", r["company_id"], "date", Today(), "due", DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"), "details", JsonHelper.D("site_id", JsonHelper.S(r, "site_id"), "lines", JsonHelper.Get(r, "lines"), "gst", JsonHelper.Get(r, "gst"), "notes", "From quotation QT-" + JsonHelper.S(r, "id").PadLeft(5, '0') + ". " + JsonHelper.S(r, "title"), "quote_id", r["id"])));
             r["invoice_id"] = id; r["done"] = true; return id;
         }
@@ -305,8 +305,8 @@ public sealed class LocalApi : IDisposable {
         var kind = JsonHelper.S(p, "kind"); if (!new[] { "note", "followup", "appointment", "quote" }.Contains(kind)) throw new Exception("Unknown entry type " + kind + ".");
         bool enquiry = Truthy(JsonHelper.Get(p, "enquiry")) || r != null && Truthy(JsonHelper.Get(r, "enquiry"));
         if (enquiry && JsonHelper.S(p, "contactName").Trim() == "" && JsonHelper.S(r, "contactName") == "") throw new Exception("Enter the customer / business name.");
-        if (!enquiry && Find(T("companies"), JsonHelper.Get(p, "company_id") ?? JsonHelper.Get(r, "company_id")) == null) throw new Exception("Select a company first.");
-        if (r == null) { if (!NoId(JsonHelper.Get(p, "id"))) throw new Exception("That entry no longer exists."); r = JsonHelper.D("id", NextId("crm"), "done", false, "createdAt", DateTime.Now.ToString("s"), "invoice_id", ""); T("crm").Add(r); }
+        if (!enquiry && Find(Table("companies"), JsonHelper.Get(p, "company_id") ?? JsonHelper.Get(r, "company_id")) == null) throw new Exception("Select a company first.");
+        if (r == null) { if (!NoId(JsonHelper.Get(p, "id"))) throw new Exception("That entry no longer exists."); r = JsonHelper.D("id", NextId("crm"), "done", false, "createdAt", DateTime.Now.ToString("s"), "invoice_id", ""); Table("crm").Add(r); }
         foreach (var kv in p) if (kv.Key != "id" && kv.Key != "action" && kv.Key != "client" && !(JsonHelper.S(r, "converted") != "" && (kv.Key == "company_id" || kv.Key == "site_id"))) r[kv.Key] = kv.Value;
         r["done"] = Truthy(JsonHelper.Get(r, "done")); r["enquiry"] = enquiry;
         if (enquiry && JsonHelper.S(r, "converted") == "") { r["company_id"] = ""; r["site_id"] = ""; }
@@ -317,7 +317,7 @@ public sealed class LocalApi : IDisposable {
     /// and invoices its lines.
     /// </summary>
     object ConvertEnquiry(Dictionary<string,object> p) {
-        var q = Find(T("crm"), JsonHelper.Get(p, "id")); if (q == null || !Truthy(JsonHelper.Get(q, "enquiry"))) throw new Exception("Select an enquiry quote.");
+        var q = Find(Table("crm"), JsonHelper.Get(p, "id")); if (q == null || !Truthy(JsonHelper.Get(q, "enquiry"))) throw new Exception("Select an enquiry quote.");
         if (JsonHelper.S(q, "converted") != "") throw new Exception("This enquiry was already accepted.");
         var name = JsonHelper.S(q, "contactName").Trim(); if (name == "") throw new Exception("Enter the customer / business name.");
         var cid = SaveCompany(JsonHelper.D("name", name, "code", "", "details", JsonHelper.D("address", JsonHelper.S(q, "address"), "abn", "", "email", JsonHelper.S(q, "email"), "phone", JsonHelper.S(q, "phone"), "contact", name)));
@@ -330,7 +330,7 @@ public sealed class LocalApi : IDisposable {
     /// <summary>Starter content of a job's JSA and completion declaration.</summary>
     Dictionary<string,object> JobTemplate(string kind) {
         bool fire = kind == "fire"; var b = db["business"]; var design = O("tagDesign");
-        var company = Find(T("companies"), JsonHelper.Get(O("workspace"), "company_id")); var cd = JsonHelper.Get(company, "details");
+        var company = Find(Table("companies"), JsonHelper.Get(O("workspace"), "company_id")); var cd = JsonHelper.Get(company, "details");
         string contact = (JsonHelper.S(cd, "contact") + " " + JsonHelper.S(cd, "phone")).Trim();
         string standard = fire ? (JsonHelper.S(design, "fireStandard") == "" ? "AS 1851" : JsonHelper.S(design, "fireStandard")) : (JsonHelper.S(design, "electricalStandard") == "" ? "AS/NZS 3760:2022" : JsonHelper.S(design, "electricalStandard"));
         var hazards = fire ? new[] { new[] { "Access equipment in occupied areas", "Trips, blocked egress", "Medium", "Keep exits clear, barricade work area, work outside peak times", "Low" }, new[] { "Handle pressurised extinguishers", "Uncontrolled discharge, strain", "Medium", "Inspect before handling, secure cylinders, correct lifting", "Low" }, new[] { "Discharge / flow testing", "Slips, water damage", "Medium", "Test to procedure, contain water, signage", "Low" } }
@@ -344,9 +344,9 @@ public sealed class LocalApi : IDisposable {
             "declaration", "I declare that the work described was carried out to " + standard + " and the results recorded are true and correct for the service period.");
     }
     /// <summary>The latest saved result of each asset of the site within the period (inclusive).</summary>
-    List<Tuple<Dictionary<string,object>, Dictionary<string,object>>> LatestResults(object site, string from, string to, string service) {
+    internal List<Tuple<Dictionary<string,object>, Dictionary<string,object>>> LatestResults(object site, string from, string to, string service) {
         var list = new List<Tuple<Dictionary<string,object>, Dictionary<string,object>>>();
-        foreach (var a in T("assets").Where(x => JsonHelper.S(x, "site_id") == JsonHelper.Text(site) && (service == "" || service == "fire" == IsFire(x)))) {
+        foreach (var a in Table("assets").Where(x => JsonHelper.S(x, "site_id") == JsonHelper.Text(site) && (service == "" || service == "fire" == IsFire(x)))) {
             var r = Records(a).LastOrDefault(x => string.CompareOrdinal(JsonHelper.S(x, "date"), from) >= 0 && string.CompareOrdinal(JsonHelper.S(x, "date"), to) <= 0);
             if (r != null) list.Add(Tuple.Create(a, r));
         }
@@ -355,9 +355,9 @@ public sealed class LocalApi : IDisposable {
     /// <summary>Saves a job's JSA and declaration. An approved job is locked; approval needs results and no FAIL.</summary>
     object SaveJob(Dictionary<string,object> p, bool approve) {
         var flat = new Dictionary<string,object>(p); var nested = JsonHelper.Get(p, "details") as Dictionary<string,object>; flat.Remove("details"); if (nested != null) foreach (var kv in nested) if (!flat.ContainsKey(kv.Key) && !(kv.Value is Dictionary<string,object>)) flat[kv.Key] = kv.Value;
-        var job = NoId(JsonHelper.Get(p, "id")) ? null : Find(T("jobs"), JsonHelper.Get(p, "id"));
+        var job = NoId(JsonHelper.Get(p, "id")) ? null : Find(Table("jobs"), JsonHelper.Get(p, "id"));
         if (job != null && JsonHelper.S(job, "status") == "approved") throw new Exception("Only draft certificates can be edited. Create a revised draft if the completion facts changed.");
-        var site = Find(T("sites"), JsonHelper.Get(flat, "site_id")); if (site == null) throw new Exception("Select a modelled site.");
+        var site = Find(Table("sites"), JsonHelper.Get(flat, "site_id")); if (site == null) throw new Exception("Select a modelled site.");
         string from = JsonHelper.S(flat, "from"), to = JsonHelper.S(flat, "to");
         if (approve) {
             var results = LatestResults(site["id"], from, to, JsonHelper.S(flat, "templateKind"));
@@ -365,7 +365,7 @@ public sealed class LocalApi : IDisposable {
             var failed = results.Where(x => JsonHelper.S(x.Item2, "result") == "FAIL").Select(x => JsonHelper.S(x.Item1, "number")).ToList();
             if (failed.Count > 0) throw new Exception("Approval is blocked: FAIL results in the period (" + string.Join(", ", failed) + "). Rectify and retest first.");
         }
-        if (job == null) { int id = NextId("jobs"); job = JsonHelper.D("id", id, "number", "JOB-" + id.ToString("D5"), "details", JsonHelper.D()); T("jobs").Add(job); }
+        if (job == null) { int id = NextId("jobs"); job = JsonHelper.D("id", id, "number", "JOB-" + id.ToString("D5"), "details", JsonHelper.D()); Table("jobs").Add(job); }
         var d = JsonHelper.Obj(job["details"]);
         foreach (var k in new[] { "date", "from", "to", "scope", "workers", "ppe", "emergency", "approver", "qualification", "references", "exclusions", "declaration", "templateKind", "templateVersion", "templateReviewed" }) if (flat.ContainsKey(k)) d[k] = flat[k];
         if (flat.ContainsKey("hazards")) d["hazards"] = flat["hazards"];
@@ -378,7 +378,7 @@ public sealed class LocalApi : IDisposable {
     void JobOut(Dictionary<string,object> j) {
         var d = JsonHelper.Obj(j["details"]); j["details"] = d;
         d["details"] = JsonHelper.D("from", JsonHelper.S(d, "from"), "to", JsonHelper.S(d, "to"));
-        d["company"] = Copy(Find(T("companies"), JsonHelper.Get(j, "company_id"))); d["site"] = Copy(Find(T("sites"), JsonHelper.Get(j, "site_id")));
+        d["company"] = Copy(Find(Table("companies"), JsonHelper.Get(j, "company_id"))); d["site"] = Copy(Find(Table("sites"), JsonHelper.Get(j, "site_id")));
         d["company_id"] = JsonHelper.Get(j, "company_id"); d["site_id"] = JsonHelper.Get(j, "site_id"); if (JsonHelper.S(d, "date") == "") d["date"] = JsonHelper.Get(j, "date");
     }
 
@@ -402,23 +402,23 @@ public sealed class LocalApi : IDisposable {
         Func<List<string>, string, string> cell = (r, k) => { int i = head.IndexOf(k); return i >= 0 && i < r.Count ? r[i].Trim() : ""; };
         var data = rows.Skip(1).ToList(); var names = data.Select(r => cell(r, "company")).Where(n => n != "").Distinct().ToList();
         if (names.Count != 1) throw new Exception("Import one company's assets at a time.");
-        var company = T("companies").FirstOrDefault(c => string.Equals(JsonHelper.S(c, "name"), names[0], StringComparison.OrdinalIgnoreCase));
+        var company = Table("companies").FirstOrDefault(c => string.Equals(JsonHelper.S(c, "name"), names[0], StringComparison.OrdinalIgnoreCase));
         int assets = 0, records = 0, skipped = 0; object cid = company == null ? null : company["id"];
         if (!preview && company == null) cid = SaveCompany(JsonHelper.D("name", names[0], "code", "", "details", JsonHelper.D()));
         foreach (var r in data) {
             var siteName = cell(r, "site") == "" ? names[0] : cell(r, "site");
-            var site = T("sites").FirstOrDefault(s => JsonHelper.S(s, "company_id") == JsonHelper.Text(cid) && string.Equals(JsonHelper.S(s, "name"), siteName, StringComparison.OrdinalIgnoreCase));
-            var existing = site == null ? null : T("assets").Concat(T("archivedAssets")).FirstOrDefault(a => JsonHelper.S(a, "site_id") == JsonHelper.S(site, "id") && JsonHelper.S(a, "number") == cell(r, "number"));
+            var site = Table("sites").FirstOrDefault(s => JsonHelper.S(s, "company_id") == JsonHelper.Text(cid) && string.Equals(JsonHelper.S(s, "name"), siteName, StringComparison.OrdinalIgnoreCase));
+            var existing = site == null ? null : Table("assets").Concat(Table("archivedAssets")).FirstOrDefault(a => JsonHelper.S(a, "site_id") == JsonHelper.S(site, "id") && JsonHelper.S(a, "number") == cell(r, "number"));
             bool hasRecord = cell(r, "result") != "" && cell(r, "test_date") != "";
             if (existing != null && (!hasRecord || Records(existing).Any(x => JsonHelper.S(x, "date") == cell(r, "test_date")))) { skipped++; continue; }
             if (existing == null) assets++; if (hasRecord) records++;
             if (preview) continue;
-            if (site == null) site = Find(T("sites"), SaveSite(JsonHelper.D("company_id", cid, "name", siteName, "code", "", "address", "")));
+            if (site == null) site = Find(Table("sites"), SaveSite(JsonHelper.D("company_id", cid, "name", siteName, "code", "", "address", "")));
             bool fire = cell(r, "kind") == "fire";
             if (hasRecord) {
                 var id = SaveTest(JsonHelper.D("id", existing == null ? null : existing["id"], "company_id", cid, "site_id", site["id"], "fire", fire, "description", cell(r, "description"), "location", cell(r, "location"), "type", cell(r, "type"), "profile", cell(r, "profile"), "result", cell(r, "result"), "date", cell(r, "test_date"), "due", cell(r, "next_due"), "manufacturer", cell(r, "manufacturer"), "model", cell(r, "model"), "serial", cell(r, "serial"), "failure", cell(r, "failure"), "notes", cell(r, "notes")));
-                if (existing == null && cell(r, "number") != "" && !T("assets").Any(a => JsonHelper.S(a, "number") == cell(r, "number"))) Find(T("assets"), id)["number"] = cell(r, "number");
-            } else { int id = NextId("assets"); T("assets").Add(JsonHelper.D("id", id, "number", cell(r, "number") == "" || T("assets").Any(a => JsonHelper.S(a, "number") == cell(r, "number")) ? (fire ? "F" : "T") + id.ToString("D5") : cell(r, "number"), "company_id", cid, "site_id", site["id"], "required_test", fire ? "fire" : "electrical", "description", cell(r, "description"), "location", cell(r, "location"), "type", cell(r, "type"), "profile", fire ? "FIRE" : cell(r, "profile"), "records", new List<object>())); }
+                if (existing == null && cell(r, "number") != "" && !Table("assets").Any(a => JsonHelper.S(a, "number") == cell(r, "number"))) Find(Table("assets"), id)["number"] = cell(r, "number");
+            } else { int id = NextId("assets"); Table("assets").Add(JsonHelper.D("id", id, "number", cell(r, "number") == "" || Table("assets").Any(a => JsonHelper.S(a, "number") == cell(r, "number")) ? (fire ? "F" : "T") + id.ToString("D5") : cell(r, "number"), "company_id", cid, "site_id", site["id"], "required_test", fire ? "fire" : "electrical", "description", cell(r, "description"), "location", cell(r, "location"), "type", cell(r, "type"), "profile", fire ? "FIRE" : cell(r, "profile"), "records", new List<object>())); }
         }
         return JsonHelper.D("company", names[0], "company_id", cid, "assets", assets, "records", records, "skipped", skipped);
     }
@@ -435,10 +435,10 @@ public sealed class LocalApi : IDisposable {
                 case "/api/pdf": return Documents.Pdf(this, q.TryGetValue("kind", out v) ? v : "", q);
                 case "/api/export":
                     if (q.TryGetValue("type", out v) && v == "invoice") return Documents.Pdf(this, "invoice", q);
-                    var assets = T("assets").Where(a => (!q.ContainsKey("company") || JsonHelper.S(a, "company_id") == q["company"]) && (!q.ContainsKey("site") || JsonHelper.S(a, "site_id") == q["site"])).Select(AssetOut).ToList();
+                    var assets = Table("assets").Where(a => (!q.ContainsKey("company") || JsonHelper.S(a, "company_id") == q["company"]) && (!q.ContainsKey("site") || JsonHelper.S(a, "site_id") == q["site"])).Select(AssetOut).ToList();
                     if (q.TryGetValue("format", out v) && v == "xlsx") return Documents.Workbook(assets, q.TryGetValue("layout", out v) && v == "list", id => History(id));
                     var sb = new StringBuilder(Csv(CsvColumns) + "\r\n");
-                    foreach (var a in assets) { var company = Find(T("companies"), a["company_id"]); var td = JsonHelper.Get(a, "test_details"); sb.Append(Csv(new[] { JsonHelper.S(company, "name"), JsonHelper.S(a, "site"), JsonHelper.S(a, "number"), JsonHelper.S(a, "description"), JsonHelper.S(a, "location"), JsonHelper.S(a, "required_test"), JsonHelper.S(a, "type"), JsonHelper.S(a, "profile"), JsonHelper.S(a, "result"), JsonHelper.S(a, "date"), JsonHelper.S(a, "due"), JsonHelper.S(td, "manufacturer"), JsonHelper.S(td, "model"), JsonHelper.S(td, "serial"), JsonHelper.S(td, "failure"), JsonHelper.S(td, "notes") }) + "\r\n"); }
+                    foreach (var a in assets) { var company = Find(Table("companies"), a["company_id"]); var td = JsonHelper.Get(a, "test_details"); sb.Append(Csv(new[] { JsonHelper.S(company, "name"), JsonHelper.S(a, "site"), JsonHelper.S(a, "number"), JsonHelper.S(a, "description"), JsonHelper.S(a, "location"), JsonHelper.S(a, "required_test"), JsonHelper.S(a, "type"), JsonHelper.S(a, "profile"), JsonHelper.S(a, "result"), JsonHelper.S(a, "date"), JsonHelper.S(a, "due"), JsonHelper.S(td, "manufacturer"), JsonHelper.S(td, "model"), JsonHelper.S(td, "serial"), JsonHelper.S(td, "failure"), JsonHelper.S(td, "notes") }) + "\r\n"); }
                     return Encoding.UTF8.GetBytes(sb.ToString());
                 default: throw new Exception("Unknown download " + path);
             }
@@ -456,9 +456,6 @@ public sealed class LocalApi : IDisposable {
 
     // Read access for the document builders, under the caller's lock.
     internal Dictionary<string,object> Raw { get { return db; } }
-    internal Dictionary<string,object> Asset(object id) { var a = Find(T("assets"), id) ?? Find(T("archivedAssets"), id); return a == null ? null : AssetOut(a); }
-    internal List<Tuple<Dictionary<string,object>, Dictionary<string,object>>> Results(object site, string from, string to, string service) { return LatestResults(site, from, to, service); }
-    internal List<Dictionary<string,object>> Table(string name) { return T(name); }
-    internal static Dictionary<string,object> Row(List<Dictionary<string,object>> rows, object id) { return Find(rows, id); }
+    internal Dictionary<string,object> Asset(object id) { var a = Find(Table("assets"), id) ?? Find(Table("archivedAssets"), id); return a == null ? null : AssetOut(a); }
 }
 }

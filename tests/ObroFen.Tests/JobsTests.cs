@@ -65,7 +65,7 @@ public class JobsTests {
             Func<string, object> retest = r => h.Api.Action("test", JsonHelper.D("id", JsonHelper.Get(kettle, "id"), "company_id", JsonHelper.S(ws, "company_id"), "site_id", JsonHelper.S(ws, "site_id"), "description", "Kettle", "type", "Class I", "profile", "D", "result", r, "failure", "Live to earth", "date", today, "due", ""));
             retest("FAIL"); Assert.Contains("FAIL results", Assert.Throws<Exception>(() => Approve(h, today, today)).Message); Approve(h, today, today, "fire");
             retest("PASS"); Approve(h, today, today);
-            var latest = h.Api.Results(JsonHelper.S(ws, "site_id"), today, today, "").Single(x => JsonHelper.S(x.Item1, "id") == JsonHelper.S(kettle, "id"));
+            var latest = h.Api.LatestResults(JsonHelper.S(ws, "site_id"), today, today, "").Single(x => JsonHelper.S(x.Item1, "id") == JsonHelper.S(kettle, "id"));
             Assert.Equal("PASS", JsonHelper.S(latest.Item2, "result"));
         }
     }
