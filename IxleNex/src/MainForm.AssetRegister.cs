@@ -166,7 +166,7 @@ namespace IxleNex {
 
                 // The result is cached under the asset id even when it is stale for the current
                 // selection. Later visits to that asset then skip the background work.
-                Task.Run(() => string.Join("\r\n", JsonHelper.Rows(JsonHelper.Get(asset, "history")).Select(h => ShortRegisterDate(JsonHelper.S(h, "test_date")) + "  " + JsonHelper.S(h, "result")))).ContinueWith(t => L(() => { historyCache[id] = t.Result; if (version == historyVersion) history.Text = t.Result; }));
+                Task.Run(() => string.Join("\r\n", JsonHelper.Rows(JsonHelper.Get(asset, "history")).Select(h => ShortRegisterDate(JsonHelper.S(h, "test_date")) + "  " + JsonHelper.S(h, "result")))).ContinueWith(t => RunOnUiThread(() => { historyCache[id] = t.Result; if (version == historyVersion) history.Text = t.Result; }));
 
             };
 
@@ -592,7 +592,7 @@ namespace IxleNex {
 
                 // In quiet mode the dialog confirms itself 250 ms after it appears, using the
                 // preselected items and a per-item rate of 5 when none is entered.
-                load(); if (Quiet) form.Shown += delegate { Task.Delay(250).ContinueWith(t => L(() => { if (rate.Value <= 0) rate.Value = 5; buttons.Controls.OfType<Button>().First(b => b.Text == "Use selected work").PerformClick(); })); };
+                load(); if (Quiet) form.Shown += delegate { Task.Delay(250).ContinueWith(t => RunOnUiThread(() => { if (rate.Value <= 0) rate.Value = 5; buttons.Controls.OfType<Button>().First(b => b.Text == "Use selected work").PerformClick(); })); };
 
                 // Closing or cancelling leaves the invoice editor untouched.
                 if (form.ShowDialog(this) != DialogResult.OK) return;

@@ -16,7 +16,7 @@ public partial class MainForm : Form {
  /// </summary>
  void FitLayout(){if(Body==null||Actions==null)return;FitBrightLayout();int w=Math.Max(600,Body.ClientSize.Width-28);foreach(Control c in Body.Controls){if(Convert.ToString(c.Tag)=="workspace-panel"){c.Width=w;c.Height=Math.Max(230,Body.ClientSize.Height-c.Top-16);}else if(c is DataGridView&&c.Dock==DockStyle.None)c.Width=w;}}
  /// <summary>Runs the action on the UI thread; dropped once the form is gone.</summary>
- void L(Action action){if(IsDisposed||!IsHandleCreated)return;if(InvokeRequired)BeginInvoke(action);else action();}
+ void RunOnUiThread(Action action){if(IsDisposed||!IsHandleCreated)return;if(InvokeRequired)BeginInvoke(action);else action();}
  void InvokeLaterLayout(){if(IsHandleCreated&&!IsDisposed)BeginInvoke((Action)FitLayout);}
  /// <summary>
  /// A PNG of the whole form. Each control is drawn into its own bitmap and placed at its offset,
